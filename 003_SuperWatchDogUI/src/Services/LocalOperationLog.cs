@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using SuperWatchDog.UI.Infrastructure;
 
 namespace SuperWatchDog.UI.Services;
 

@@ -1,4 +1,3 @@
-using SuperWatchDog.Shared.Paths;
 
 namespace SuperWatchDog.UI.Services;
 

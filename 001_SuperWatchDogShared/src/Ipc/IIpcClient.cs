@@ -1,0 +1,6 @@
+namespace SuperWatchDog.Shared.Ipc;
+
+public interface IIpcClient
+{
+    Task<IpcResponse> SendAsync(IpcRequest request, CancellationToken cancellationToken = default);
+}

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
-using SuperWatchDog.UI.Pages;
 using SuperWatchDog.UI.Services;
 using System.Collections.Generic;
 using System.Windows.Input;
@@ -27,7 +26,6 @@ using CheckBox = System.Windows.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.Shared.Security;
 using SuperWatchDog.Licensing;
 
 namespace SuperWatchDog.UI.Views;
@@ -162,11 +160,11 @@ public partial class MainWindow
         if (string.Equals(payloadKey, "triggers.camera.enabled", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(payloadKey, "triggers.idle.enabled", StringComparison.OrdinalIgnoreCase))
         {
-            return EnsureTrayFeature(LicenseFeature.IdleAndCameraTriggers);
+            return EnsureTrayFeature(LicenseFeature.PresenceDetection);
         }
 
         return !string.Equals(payloadKey, "triggers.gesture.enabled", StringComparison.OrdinalIgnoreCase) ||
-            EnsureTrayFeature(LicenseFeature.IdleAndCameraTriggers) && EnsureTrayFeature(LicenseFeature.GestureTrigger);
+            EnsureTrayFeature(LicenseFeature.PresenceDetection) && EnsureTrayFeature(LicenseFeature.GestureTrigger);
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     {
         // The licence check applies only when at least one vault already exists. The first vault
         // can always be added.
-        if (CurrentVaults().Count >= 1 && !_featureGate.EnsureFeature(LicenseFeature.MultipleVaults, this))
+        if (CurrentVaults().Count >= 1 && !_featureGate.EnsureFeature(LicenseFeature.MultiVault, this))
         {
             return false;
         }
@@ -897,7 +897,7 @@ public partial class MainWindow : Window
 
         if (result == MessageBoxResult.Yes)
         {
-            NavigateTo(actionsMissing ? AppPage.Actions : AppPage.Triggers, syncLegacyTabs: false);
+            NavigateTo(actionsMissing ? AppPage.Policy : AppPage.Presence);
             return true;
         }
 
@@ -953,11 +953,11 @@ public partial class MainWindow : Window
 
             LocalOperationLog.AppendEvent(
                 "Vault",
-                @event: "OpenVaultWithRecoveryKey",
+                eventName: "OpenVaultWithRecoveryKey",
                 messageKey: response.MessageKey,
                 messageArgs: response.MessageArgs,
-                legacyMessage: $"OpenVaultWithRecoveryKey success={response.Success.ToString().ToLowerInvariant()} code={response.Code}",
-                severity: response.Success ? "Info" : "Warning",
+                detail: $"OpenVaultWithRecoveryKey success={response.Success.ToString().ToLowerInvariant()} code={response.Code}",
+                level: response.Success ? "Info" : "Warning",
                 code: response.Code,
                 technicalDetail: response.TechnicalDetail);
 
@@ -985,7 +985,7 @@ public partial class MainWindow : Window
                     Text("Vault.Title"),
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
-                await ChangeVaultPasswordAsync(resetVaultId, restrictToRecoveryPasswordSource: true);
+                await ChangeVaultPasswordAsync(resetVaultId, fromRecoveryUnlock: true);
             }
             else
             {

@@ -9,10 +9,8 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SuperWatchDog.Licensing;
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.UI.Localization;
 using SuperWatchDog.UI.Services;
 using SuperWatchDog.UI.Services.Licensing;
-using SuperWatchDog.UI.Views.Controls;
 using WpfMediaImage = System.Windows.Media.Imaging.BitmapSource;
 
 namespace SuperWatchDog.UI.Views;

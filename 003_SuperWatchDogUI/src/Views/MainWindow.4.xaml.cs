@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SuperWatchDog.Shared.Hidden;
 using SuperWatchDog.Shared.Ipc;
 using System;
 using System.Collections.Generic;
@@ -22,18 +21,6 @@ namespace SuperWatchDog.UI.Views;
 
 public partial class MainWindow : Window
 {
-    private enum AppPage
-    {
-        Status,
-        Vault,
-        Presence,
-        SuperHide,
-        SuperShred,
-        Policy,
-        Logs,
-        Settings
-    }
-
     private async Task LoadStatusAsync(AppPage? targetPage = AppPage.Status)
     {
         var vaultStatus = await _vaultStatusQueryService.QueryAsync(CancellationToken.None);
@@ -106,10 +93,10 @@ public partial class MainWindow : Window
         // event currently being cancelled or executed, so the coordinator does not report it back
         // as a new trigger.
         var result = await _pendingProtectionEventCoordinator.ReconcileAsync(excludeEventId, CancellationToken.None);
-        // A failed or malformed query leaves any open countdown window untouched; only an explicit
-        // None result closes it.
-        if (result.State is Services.PendingProtectionReconcileState.MalformedResponse
-            or Services.PendingProtectionReconcileState.QueryFailed)
+        // A busy or unreachable service leaves any open countdown window untouched; only an
+        // explicit None result closes it.
+        if (result.State is Services.PendingProtectionReconcileState.Busy
+            or Services.PendingProtectionReconcileState.Unavailable)
         {
             return;
         }

@@ -7,9 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SuperWatchDog.Licensing;
-using SuperWatchDog.Shared.Crypto;
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.Shared.Policy;
 using SuperWatchDog.UI.Services;
 using WinFormsKeys = System.Windows.Forms.Keys;
 using MediaFontFamily = System.Windows.Media.FontFamily;
@@ -293,11 +291,11 @@ public partial class MainWindow
         catch (Exception ex)
         {
             LocalOperationLog.AppendEvent(
-                logCategory: "Service",
-                logEvent: "Service.Start.Failed",
-                logDetailKey: "Logs.EventDetail.ServiceRepairFailed",
-                result: "Warning",
-                error: ex.Message);
+                category: "Service",
+                eventName: "Service.Start.Failed",
+                messageKey: "Logs.EventDetail.ServiceRepairFailed",
+                level: "Warning",
+                technicalDetail: ex.Message);
             SwdMessageDialog.Show(
                 this,
                 Text("Service.Start.Failed"),
@@ -372,11 +370,11 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Security.SecurityException)
         {
             LocalOperationLog.AppendEvent(
-                logCategory: "Settings",
-                logEvent: "Settings.Startup.Failed",
-                logDetailKey: "Logs.EventDetail.StartupSettingFailed",
-                result: "Warning",
-                error: ex.Message);
+                category: "Settings",
+                eventName: "Settings.Startup.Failed",
+                messageKey: "Logs.EventDetail.StartupSettingFailed",
+                level: "Warning",
+                technicalDetail: ex.Message);
             SwdMessageDialog.Show(
                 this,
                 Text("Settings.Startup.Failed"),
@@ -793,7 +791,7 @@ public partial class MainWindow
         UpdateNavigationState();
         switch (page)
         {
-            case AppPage.Status or AppPage.SuperLock:
+            case AppPage.Status or AppPage.Vault:
                 await (statusAlreadyRefreshed
                     ? RefreshProtectionPolicySnapshotAndRenderAsync(page)
                     : RefreshVaultStatusAndPolicySnapshotAndRenderAsync(page));

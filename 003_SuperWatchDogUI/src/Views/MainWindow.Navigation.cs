@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows.Threading;
 using SuperWatchDog.Licensing;
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.Shared.Security.DeviceBinding;
 using SuperWatchDog.UI.Services;
 using SuperWatchDog.UI.Services.Licensing;
 using SuperWatchDog.UI.Views;
@@ -14,17 +13,14 @@ namespace SuperWatchDog.UI.Views;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// switchTabButtons is false so the tab buttons are not switched on these entry points.
-    /// </summary>
     internal void NavigateToProtectionCenterPage()
     {
-        NavigateTo(AppPage.Policy, switchTabButtons: false);
+        NavigateTo(AppPage.Policy);
     }
 
     internal void NavigateToSmartDetectionPage()
     {
-        NavigateTo(AppPage.Presence, switchTabButtons: false);
+        NavigateTo(AppPage.Presence);
     }
 
     private void RenderPresencePage()

@@ -63,7 +63,7 @@ public partial class MainWindow
     {
         if (await PrepareVaultFromTrayAsync(vaultId, requireIdle: true) is not null)
         {
-            await SendVaultCommandAsync("OpenVault", confirmProtectedUnlock: true);
+            await SendVaultCommandAsync("OpenVault", bRequiresPassword: true);
         }
     }
 
@@ -79,7 +79,7 @@ public partial class MainWindow
         // the user to open it first.
         if (!VaultUiFormatter.IsVaultOpened(vault))
         {
-            SwdMessageDialog.Show(this, Text("Vault.Enter.NotOpened"), Text("Vault.Title"), icon: System.Windows.MessageBoxImage.Information);
+            SwdMessageDialog.Show(this, Text("Vault.Enter.NotOpened"), Text("Vault.Title"), image: System.Windows.MessageBoxImage.Information);
             return;
         }
 
@@ -90,7 +90,7 @@ public partial class MainWindow
     {
         if (await PrepareVaultFromTrayAsync(vaultId, requireIdle: true) is not null)
         {
-            await SendVaultCommandAsync("LockVault", confirmProtectedUnlock: false);
+            await SendVaultCommandAsync("LockVault", bRequiresPassword: false);
         }
     }
 
@@ -98,7 +98,7 @@ public partial class MainWindow
     {
         if (await PrepareVaultFromTrayAsync(vaultId, requireIdle: true) is not null)
         {
-            await SendVaultCommandAsync("DismountVault", confirmProtectedUnlock: false);
+            await SendVaultCommandAsync("DismountVault", bRequiresPassword: false);
         }
     }
 
@@ -312,7 +312,7 @@ public partial class MainWindow
         filledPage.RenameRequested += async (_, vaultId) => await RenameVaultAsync(vaultId);
         filledPage.ChangeMountLetterRequested += async (_, vaultId) => await ChangeVaultMountLetterAsync(vaultId);
         filledPage.CopyPathRequested += CopyVaultPathRequested;
-        filledPage.VaultFileDropped += async (_, path) => await AddExistingVaultAsync(path, confirmEncryptedUnlock: true);
+        filledPage.VaultFileDropped += async (_, path) => await AddExistingVaultAsync(path, showCompletion: true);
         filledPage.ViewAllEventsRequested += (_, _) => NavigateTo(AppPage.Logs);
         filledPage.ProUpgradeRequested += (_, _) => ShowProUpgradeDialog();
         filledPage.ProtectionSettingsRequested += (_, _) => NavigateTo(AppPage.Policy);
@@ -482,7 +482,7 @@ public partial class MainWindow
     {
         var page = new VaultEmptyPage(Text, EmptyVaultWorkspaceHeight());
         page.CreateRequested += NewVaultButton_OnClick;
-        page.VaultFileDropped += async (_, path) => await AddExistingVaultAsync(path, confirmEncryptedUnlock: true);
+        page.VaultFileDropped += async (_, path) => await AddExistingVaultAsync(path, showCompletion: true);
         var border = new System.Windows.Controls.Border
         {
             Height = EmptyVaultWorkspaceHeight(),
@@ -627,7 +627,7 @@ public partial class MainWindow
     {
         // The first vault is always free. Adding another needs the UnlimitedVaults feature, and
         // the gate may show its own prompt before refusing.
-        if (CurrentVaults().Count >= 1 && !_featureGate.EnsureFeature(LicenseFeature.UnlimitedVaults, this))
+        if (CurrentVaults().Count >= 1 && !_featureGate.EnsureFeature(LicenseFeature.MultiVault, this))
         {
             return;
         }
@@ -640,7 +640,7 @@ public partial class MainWindow
     private async void AddExistingVaultButton_OnClick(object sender, System.Windows.RoutedEventArgs e)
     {
         // The same one-vault limit applies to adding an existing file as to creating one.
-        if (CurrentVaults().Count >= 1 && !_featureGate.EnsureFeature(LicenseFeature.UnlimitedVaults, this))
+        if (CurrentVaults().Count >= 1 && !_featureGate.EnsureFeature(LicenseFeature.MultiVault, this))
         {
             return;
         }
@@ -655,7 +655,7 @@ public partial class MainWindow
         };
         if (dialog.ShowDialog(this) == true)
         {
-            await AddExistingVaultAsync(dialog.FileName, confirmEncryptedUnlock: true);
+            await AddExistingVaultAsync(dialog.FileName, showCompletion: true);
         }
     }
 }

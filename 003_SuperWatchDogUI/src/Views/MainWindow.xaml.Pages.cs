@@ -1,7 +1,6 @@
 using System.Text.Json;
 using SuperWatchDog.Licensing;
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.Shared.ProtectionPolicy;
 using SuperWatchDog.UI.Services;
 
 namespace SuperWatchDog.UI.Views;
@@ -152,7 +151,7 @@ public partial class MainWindow
         // allowed.
         if (enabled &&
             string.Equals(payloadKey, "actions.runSuperHide", StringComparison.OrdinalIgnoreCase) &&
-            !EnsureTrayFeature(LicenseFeature.SuperHideAutomation))
+            !EnsureTrayFeature(LicenseFeature.SuperHide))
         {
             return;
         }

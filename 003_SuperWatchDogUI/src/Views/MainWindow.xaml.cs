@@ -1,9 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using System.Windows.Interop;
-using SuperWatchDog.Shared.BluetoothDetection;
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.Shared.Logging;
 using SuperWatchDog.UI;
 using SuperWatchDog.UI.Services;
 using SuperWatchDog.UI.Views.Pages;

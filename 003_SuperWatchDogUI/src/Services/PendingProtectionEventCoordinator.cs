@@ -2,6 +2,15 @@ using SuperWatchDog.Shared.Ipc;
 
 namespace SuperWatchDog.UI.Services;
 
+internal enum PendingProtectionReconcileState
+{
+    None,
+    Existing,
+    Claimed,
+    Busy,
+    Unavailable
+}
+
 /// <summary>
 /// Result of one reconcile pass. Payload is empty for every state except Existing and Claimed,
 /// which copy the service's reply.

@@ -106,10 +106,10 @@ public partial class MainWindow : Window
         // event currently being cancelled or executed, so the coordinator does not report it back
         // as a new trigger.
         var result = await _pendingProtectionEventCoordinator.ReconcileAsync(excludeEventId, CancellationToken.None);
-        // A failed or malformed query leaves any open countdown window untouched; only an explicit
+        // A busy or failed reconcile leaves any open countdown window untouched; only an explicit
         // None result closes it.
-        if (result.State is Services.PendingProtectionReconcileState.MalformedResponse
-            or Services.PendingProtectionReconcileState.QueryFailed)
+        if (result.State is Services.PendingProtectionReconcileState.Busy
+            or Services.PendingProtectionReconcileState.Unavailable)
         {
             return;
         }

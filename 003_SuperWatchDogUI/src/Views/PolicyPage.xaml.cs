@@ -297,7 +297,7 @@ public partial class PolicyPage : UserControl, IUnsavedChangesPage
             }
 
             // Force vault actions and any power action other than "none" count as high risk. They
-            // need the EmergencyProtection license and a second confirmation.
+            // need the AdvancedPolicy license and a second confirmation.
             var hasHighRisk = Flag(payload, "actions.forceLockVault", false)
                 || Flag(payload, "actions.forceDismountVault", false)
                 || Value(payload, "actions.powerAction", "none") != "none";
@@ -305,7 +305,7 @@ public partial class PolicyPage : UserControl, IUnsavedChangesPage
             {
                 // With no FeatureGate the license check is skipped. Only an explicit false blocks
                 // the save.
-                if (_featureGate?.EnsureFeature(LicenseFeature.EmergencyProtection, Window.GetWindow(this)) == false)
+                if (_featureGate?.EnsureFeature(LicenseFeature.AdvancedPolicy, Window.GetWindow(this)) == false)
                 {
                     return false;
                 }

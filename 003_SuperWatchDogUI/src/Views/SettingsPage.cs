@@ -854,7 +854,7 @@ internal sealed class SettingsPage : UserControl
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            LocalOperationLog.AppendEvent("Settings", "License.Import.ReadFailed", "Logs.EventDetail.LicenseImportReadFailed", value: string.Empty, level: "Warning", exceptionType: null, technicalDetail: ex.Message);
+            LocalOperationLog.AppendEvent("Settings", "License.Import.ReadFailed", "Logs.EventDetail.LicenseImportReadFailed", detail: string.Empty, level: "Warning", code: null, technicalDetail: ex.Message);
             SwdMessageDialog.Show(owner, Text("License.Import.ReadFailed"), Text("Settings.License.Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -895,9 +895,9 @@ internal sealed class SettingsPage : UserControl
                     "Settings",
                     "License.Import.Failed",
                     "Logs.EventDetail.LicenseImportFailed",
-                    value: string.Empty,
+                    detail: string.Empty,
                     level: "Warning",
-                    exceptionType: response.Code,
+                    code: response.Code,
                     technicalDetail: response.TechnicalDetail);
             }
             // Any state not listed in LicenseImportFailureText, including an empty one, is shown

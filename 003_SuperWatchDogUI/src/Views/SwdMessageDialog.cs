@@ -278,7 +278,7 @@ internal static partial class SwdMessageDialog
         return _textProvider?.Invoke(key) ?? fallback;
     }
 
-    private static void ApplyEnglishFallback(DependencyObject root)
+    internal static void ApplyEnglishFallback(DependencyObject root)
     {
         foreach (var textBlock in FindChildren<TextBlock>(root))
         {

@@ -1,0 +1,109 @@
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace SuperWatchDog.UI.Views;
+
+/// <summary>
+/// The shared look of the code-built dialogs and menus: the same font, colours and spacing as the
+/// Settings page.
+/// </summary>
+internal static class DialogUi
+{
+    private static readonly FontFamily GlyphFont = new("Segoe MDL2 Assets");
+
+    public static Brush TextBrush { get; } = Frozen(Color.FromRgb(20, 41, 35));
+    public static Brush MutedTextBrush { get; } = Frozen(Color.FromRgb(81, 104, 98));
+    private static Brush SurfaceBrush { get; } = Frozen(Color.FromRgb(251, 253, 252));
+    private static Brush BorderBrush { get; } = Frozen(Color.FromRgb(207, 220, 215));
+
+    /// <summary>
+    /// Dialogs keep the system title bar, so they can always be moved and closed the usual way.
+    /// </summary>
+    public static void ApplyWindowChrome(Window window)
+    {
+        SwdWindowChrome.ApplyStandard(window);
+        window.Background = SurfaceBrush;
+    }
+
+    public static StackPanel CreateButtonRow()
+    {
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 20, 0, 0)
+        };
+    }
+
+    public static Border CreateSurface(UIElement content, Thickness padding)
+    {
+        return new Border
+        {
+            Background = SurfaceBrush,
+            Padding = padding,
+            Child = content
+        };
+    }
+
+    public static ContextMenu CreateMenu()
+    {
+        return new ContextMenu
+        {
+            Background = Brushes.White,
+            BorderBrush = BorderBrush,
+            BorderThickness = new Thickness(1),
+            Padding = new Thickness(4),
+            FontFamily = new FontFamily("Microsoft YaHei UI"),
+            FontSize = 13
+        };
+    }
+
+    /// <summary>
+    /// Callers set Icon to a Segoe MDL2 glyph string after creating the item; the glyph is put in
+    /// its own text block when the item loads so the header keeps the normal font.
+    /// </summary>
+    public static MenuItem CreateMenuItem(string header)
+    {
+        var item = new MenuItem
+        {
+            Header = header,
+            Foreground = TextBrush,
+            Padding = new Thickness(6, 6, 12, 6),
+            MinWidth = 180
+        };
+        item.Loaded += (_, _) =>
+        {
+            if (item.Icon is string glyph)
+            {
+                item.Icon = new TextBlock
+                {
+                    Text = glyph,
+                    FontFamily = GlyphFont,
+                    FontSize = 14,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+            }
+        };
+        return item;
+    }
+
+    public static void StyleTextBox(TextBox textBox)
+    {
+        textBox.FontSize = 13;
+        textBox.MinHeight = 34;
+        textBox.Padding = new Thickness(8, 4, 8, 4);
+        textBox.Foreground = TextBrush;
+        textBox.Background = Brushes.White;
+        textBox.BorderBrush = BorderBrush;
+        textBox.BorderThickness = new Thickness(1);
+        textBox.VerticalContentAlignment = VerticalAlignment.Center;
+    }
+
+    private static Brush Frozen(Color color)
+    {
+        var brush = new SolidColorBrush(color);
+        brush.Freeze();
+        return brush;
+    }
+}

@@ -1,0 +1,7 @@
+namespace SuperWatchDog.UI.Views;
+
+internal enum GuardVisualState
+{
+    Idle,
+    Guarding
+}

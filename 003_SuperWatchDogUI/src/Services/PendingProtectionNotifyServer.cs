@@ -80,7 +80,7 @@ internal sealed class PendingProtectionNotifyServer : IDisposable
                     "PendingProtectionNotifyFailed",
                     "Logs.EventDetail.BackgroundActionFailed",
                     level: "Warning",
-                    detailText: ex.Message);
+                    technicalDetail: ex.Message);
                 // Short pause after an I/O or parse failure keeps a repeatedly failing pipe from
                 // spinning the loop.
                 await Task.Delay(250, _cancellation.Token).ConfigureAwait(false);

@@ -1,5 +1,4 @@
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.UI.Localization;
 
 namespace SuperWatchDog.UI.Services;
 

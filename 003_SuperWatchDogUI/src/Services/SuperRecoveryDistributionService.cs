@@ -81,7 +81,7 @@ internal sealed partial class SuperRecoveryDistributionService
     {
         var release = await readReleaseAsync(cancellationToken);
         if (release is null)
-            return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Failed, string.Empty);
+            return SuperRecoveryDownloadResult.Failed;
         var parent = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SuperWatchDog", "SuperRecovery", "download");
@@ -101,11 +101,13 @@ internal sealed partial class SuperRecoveryDistributionService
             || !string.Equals(Path.GetFileName(canonicalSetup), "SuperRecoverySetup.exe", StringComparison.OrdinalIgnoreCase)
             || !canonicalRandom.StartsWith(canonicalSetup + ".part.", StringComparison.OrdinalIgnoreCase))
         {
-            return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Failed, string.Empty);
+            return SuperRecoveryDownloadResult.Failed;
         }
-        // All endpoints share one working name; the finally block deletes the file after each
-        // failed attempt, so FileMode.CreateNew can succeed on the next one.
-        foreach (var endpoint in HttpsEndpointFailover.Order(expandOfficialEndpoints(release.SetupUri)))
+        // The release's locations are tried in order, each with its official alternates. All
+        // endpoints share one working name; the finally block deletes the file after each failed
+        // attempt, so FileMode.CreateNew can succeed on the next one.
+        foreach (var endpoint in HttpsEndpointFailover.Order(
+                     release.SetupUrls.SelectMany(expandOfficialEndpoints).Distinct().ToList()))
         {
         // Reset on each attempt so only the attempt that moved the file skips the cleanup.
         var installerCommitted = false;
@@ -128,8 +130,16 @@ internal sealed partial class SuperRecoveryDistributionService
                              FileOptions.Asynchronous))
             {
                 // The body streams to disk with no length limit; only the hash check below decides
-                // whether it is kept.
-                await source.CopyToAsync(target, cancellationToken);
+                // whether it is kept. Progress is the share of the size the index announced.
+                var buffer = new byte[81920];
+                long copied = 0;
+                int read;
+                while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+                {
+                    await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                    copied += read;
+                    progress.Report((int)Math.Min(100, copied * 100 / release.SizeBytes));
+                }
             }
             // A hash mismatch moves on to the next endpoint without reporting a failure for this
             // one.
@@ -141,7 +151,7 @@ internal sealed partial class SuperRecoveryDistributionService
             moveKnownRandomInstaller(randomPart, setupPath);
             installerCommitted = true;
             HttpsEndpointFailover.ReportSuccess(endpoint);
-            return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Ready, setupPath);
+            return new SuperRecoveryDownloadResult(true, setupPath, release.Sha256);
         }
         catch (Exception exception) when (
             exception is HttpRequestException or JsonException or IOException or TaskCanceledException)
@@ -176,7 +186,7 @@ internal sealed partial class SuperRecoveryDistributionService
             }
         }
         }
-        return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Failed, string.Empty);
+        return SuperRecoveryDownloadResult.Failed;
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -30,6 +31,9 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindowAsync(IntPtr windowHandle, WindowCommand command);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
     private static extern IntPtr GetWindowLongPtr(IntPtr windowHandle, WindowLongIndex index);
@@ -136,6 +140,36 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
         return force ? WindowCommand.ForceMinimize : WindowCommand.Minimize;
     }
 
+    public string ProcessNameOf(IntPtr windowHandle)
+    {
+        if (GetWindowThreadProcessId(windowHandle, out var processId) == 0)
+        {
+            return string.Empty;
+        }
+
+        try
+        {
+            using var process = Process.GetProcessById((int)processId);
+            return process.ProcessName;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
+        {
+            // The process ended between the window capture and this lookup.
+            return string.Empty;
+        }
+    }
+
+    public bool RequestHide(IntPtr windowHandle)
+    {
+        return ShowWindowAsync(windowHandle, WindowCommand.Hide);
+    }
+
+    public bool RequestShow(IntPtr windowHandle)
+    {
+        // Shown without activation, so restoring many windows does not pull each to the front.
+        return ShowWindowAsync(windowHandle, WindowCommand.ShowNoActivate);
+    }
+
     public void WaitForWindowStateChange()
     {
         // Fixed pause gives the asynchronous show commands time to take effect before windows are
@@ -210,6 +244,7 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
     {
         Hide = 0,
         Minimize = 6,
+        ShowNoActivate = 8,
         ForceMinimize = 11
     }
 

@@ -1,0 +1,6 @@
+namespace SuperWatchDog.UI.Services;
+
+internal interface IPnpDeviceEnumerator
+{
+    IEnumerable<PnpDeviceRecord> EnumeratePresentDevices();
+}

@@ -33,14 +33,14 @@ internal sealed class SuperHideWindowService
     }
 
     /// <summary>
-    /// Runs only when the service's protection reply asks for SuperHide with requestRunSuperHide.
+    /// Runs only when the service's protection reply asks for SuperHide, as requestRunSuperHide or
+    /// as the actions.runSuperHide it ran with.
     /// </summary>
     public Task<SuperHideExecutionResult> ExecuteFromProtectionPayloadAsync(IReadOnlyDictionary<string, string> payload)
     {
-        return payload.TryGetValue("requestRunSuperHide", out var requested) &&
-            string.Equals(requested, "true", StringComparison.OrdinalIgnoreCase)
-                ? HideConfiguredWindowsAsync()
-                : Task.FromResult(SuperHideExecutionResult.Skipped);
+        return Flag(payload, "requestRunSuperHide") || Flag(payload, "actions.runSuperHide")
+            ? HideConfiguredWindowsAsync()
+            : Task.FromResult(SuperHideExecutionResult.Skipped);
     }
 
     public async Task<SuperHideExecutionResult> HideConfiguredWindowsAsync()
@@ -48,7 +48,7 @@ internal sealed class SuperHideWindowService
         var response = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QuerySuperHide });
         if (!response.Success)
         {
-            return new SuperHideExecutionResult(false, 0, 0, _i18n.GetString("SuperHide.Window.Error.SettingsUnavailable"));
+            return new SuperHideExecutionResult(false, 0, 0, _i18n.GetString("SuperHide.Window.Error.ExecuteFailed"));
         }
 
         var processNames = (response.Payload.TryGetValue(WindowProcessNamesKey, out var value) ? value : string.Empty)
@@ -68,12 +68,12 @@ internal sealed class SuperHideWindowService
         {
             _hiddenWindows.AddRange(hiddenWindows.Except(_hiddenWindows));
         }
-        var hiddenCount = hiddenWindows.Count;
+        // The counts are for the SuperHide page; the log only needs to know that windows went.
         return new SuperHideExecutionResult(
             true,
-            hiddenCount,
+            hiddenWindows.Count,
             0,
-            _i18n.Format("SuperHide.Window.Result.Hidden", new Dictionary<string, string> { ["count"] = hiddenCount.ToString() }));
+            hiddenWindows.Count == 0 ? string.Empty : _i18n.GetString("Logs.Result.Completed"));
     }
 
     public SuperHideExecutionResult RestoreHiddenWindows()
@@ -91,6 +91,12 @@ internal sealed class SuperHideWindowService
             true,
             0,
             restoredCount,
-            _i18n.Format("SuperHide.Window.Result.Restored", new Dictionary<string, string> { ["count"] = restoredCount.ToString() }));
+            restoredCount == 0 ? string.Empty : _i18n.GetString("Logs.Result.Completed"));
+    }
+
+    private static bool Flag(IReadOnlyDictionary<string, string> payload, string key)
+    {
+        return payload.TryGetValue(key, out var value) &&
+            (string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1");
     }
 }

@@ -145,13 +145,13 @@ internal sealed class UserSessionProtectionActionService
             foreach (var item in summary.Items)
             {
                 _appendOperationLog(
-                    _text("Protection.Cleanup.Title"),
-                    $"{_text("Protection.Action." + item.Name)}: {_text(item.Success ? "Logs.Result.Completed" : "Logs.EventDetail.BackgroundActionFailed")}");
+                    _text("UnifiedProtection.Cleanup.Title"),
+                    $"{_text("UnifiedProtection.Action." + item.Name)}: {_text(item.Success ? "Logs.Result.Completed" : "Logs.EventDetail.BackgroundActionFailed")}");
             }
         }
         catch (Exception)
         {
-            _appendOperationLog(_text("Protection.Cleanup.Title"), _text("Logs.EventDetail.BackgroundActionFailed"));
+            _appendOperationLog(_text("UnifiedProtection.Cleanup.Title"), _text("Logs.EventDetail.BackgroundActionFailed"));
         }
     }
 
@@ -193,11 +193,11 @@ internal sealed class UserSessionProtectionActionService
                     Invoke(window, "Quit", BindingFlags.InvokeMethod);
                 }
             }
-            _appendOperationLog(_text("Protection.Action.CloseVaultWindows"), _text("Logs.Result.Completed"));
+            _appendOperationLog(_text("UnifiedProtection.Action.CloseVaultWindows"), _text("Logs.Result.Completed"));
         }
         catch (Exception)
         {
-            _appendOperationLog(_text("Protection.Action.CloseVaultWindows"), _text("Logs.EventDetail.BackgroundActionFailed"));
+            _appendOperationLog(_text("UnifiedProtection.Action.CloseVaultWindows"), _text("Logs.EventDetail.BackgroundActionFailed"));
         }
         finally
         {

@@ -1,0 +1,111 @@
+using System.Reflection;
+using System.Text.Json;
+using SuperWatchDog.Shared.Diagnostics;
+
+namespace SuperWatchDog.UI.Services;
+
+/// <summary>
+/// Reads this app's release index, which has the shape of the SuperRecovery index, and compares
+/// its version with the running one.
+/// </summary>
+internal static class UpdateCheckService
+{
+    private const string IndexPath = "/super-watchdog/release-index/stable.json";
+    private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    public static string CurrentAppVersion()
+    {
+        var version = typeof(UpdateCheckService).Assembly
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
+        // The SDK appends the source revision after '+'; callers want the plain version.
+        return version.Split('+')[0];
+    }
+
+    internal static bool IsNewer(SuperRecoveryRelease release)
+    {
+        return release.Version > Version.Parse(CurrentAppVersion().Split('-')[0]);
+    }
+
+    /// <summary>
+    /// Endpoints configured beside the app replace the official ones entirely.
+    /// </summary>
+    internal static IReadOnlyList<Uri> Endpoints(string applicationDirectory)
+    {
+        var configured = HttpsEndpointFailover.LoadConfiguredEndpoints(applicationDirectory, "update-check.json", IndexPath);
+        return configured.Count > 0 ? configured : HttpsEndpointFailover.OfficialEndpoints(IndexPath);
+    }
+
+    /// <summary>
+    /// Null when no endpoint gives a valid index; cancellation by the caller is rethrown.
+    /// </summary>
+    internal static async Task<SuperRecoveryRelease?> GetLatestAsync(CancellationToken cancellationToken)
+    {
+        foreach (var endpoint in HttpsEndpointFailover.Order(Endpoints(AppContext.BaseDirectory)))
+        {
+            try
+            {
+                using var response = await HttpClient.GetAsync(endpoint, cancellationToken);
+                response.EnsureSuccessStatusCode();
+                // The index is small; a bounded buffer keeps a faulty endpoint from filling memory.
+                await response.Content.LoadIntoBufferAsync(1024 * 1024, cancellationToken);
+                var release = ReadRelease(await response.Content.ReadAsStringAsync(cancellationToken));
+                if (release is not null)
+                {
+                    HttpsEndpointFailover.ReportSuccess(endpoint);
+                    return release;
+                }
+            }
+            catch (Exception exception) when (
+                exception is HttpRequestException or IOException or TaskCanceledException)
+            {
+                // A timeout also raises TaskCanceledException and counts as an endpoint failure.
+                if (exception is TaskCanceledException && cancellationToken.IsCancellationRequested)
+                    throw;
+            }
+            HttpsEndpointFailover.ReportFailure(endpoint);
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Null unless every field the update dialog relies on matches; the setup URL is opened in
+    /// the browser, so only https is accepted.
+    /// </summary>
+    internal static SuperRecoveryRelease? ReadRelease(string json)
+    {
+        try
+        {
+            var index = JsonSerializer.Deserialize<ReleaseIndex>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            if (index?.Schema == 1
+                && index.Product == "SuperWatchDog"
+                && index.Channel == "stable"
+                && index.Setup is not null
+                && Uri.TryCreate(index.Setup.Url, UriKind.Absolute, out var setupUri)
+                && setupUri.Scheme == Uri.UriSchemeHttps
+                && Version.TryParse(index.Version, out var version))
+            {
+                return new SuperRecoveryRelease(version, [setupUri], index.Setup.SizeBytes, index.Setup.Sha256);
+            }
+        }
+        catch (JsonException)
+        {
+        }
+        return null;
+    }
+
+    private sealed class ReleaseIndex
+    {
+        public int Schema { get; init; }
+        public string Product { get; init; } = string.Empty;
+        public string Channel { get; init; } = string.Empty;
+        public string Version { get; init; } = string.Empty;
+        public SetupInfo? Setup { get; init; }
+    }
+
+    private sealed class SetupInfo
+    {
+        public string Url { get; init; } = string.Empty;
+        public string Sha256 { get; init; } = string.Empty;
+        public long SizeBytes { get; init; }
+    }
+}

@@ -44,7 +44,7 @@ internal static class UpdateCheckService
         {
             try
             {
-                using var response = await HttpClient.GetAsync(endpoint, cancellationToken);
+                using var response = await HttpClient.GetAsync(endpoint, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 response.EnsureSuccessStatusCode();
                 // The index is small; a bounded buffer keeps a faulty endpoint from filling memory.
                 await response.Content.LoadIntoBufferAsync(1024 * 1024, cancellationToken);

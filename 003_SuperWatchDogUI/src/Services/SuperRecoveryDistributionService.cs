@@ -24,9 +24,22 @@ internal sealed partial class SuperRecoveryDistributionService
     /// One shared client for every request; the 30 second timeout covers each whole request,
     /// including a large installer download.
     /// </summary>
-    private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient SharedHttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private readonly HttpClient _httpClient;
     private const string UninstallRegistryPath =
         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SuperRecovery";
+
+    internal SuperRecoveryDistributionService() : this(SharedHttpClient)
+    {
+    }
+
+    /// <summary>
+    /// Tests hand in a client whose handler answers in the process, so no request leaves it.
+    /// </summary>
+    internal SuperRecoveryDistributionService(HttpClient httpClient)
+    {
+        _httpClient = httpClient;
+    }
 
     /// <summary>
     /// Any registry or path problem counts as not installed, and an entry whose executable is
@@ -81,7 +94,7 @@ internal sealed partial class SuperRecoveryDistributionService
     {
         var release = await readReleaseAsync(cancellationToken);
         if (release is null)
-            return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Failed, string.Empty);
+            return SuperRecoveryDownloadResult.Failed;
         var parent = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SuperWatchDog", "SuperRecovery", "download");
@@ -101,17 +114,17 @@ internal sealed partial class SuperRecoveryDistributionService
             || !string.Equals(Path.GetFileName(canonicalSetup), "SuperRecoverySetup.exe", StringComparison.OrdinalIgnoreCase)
             || !canonicalRandom.StartsWith(canonicalSetup + ".part.", StringComparison.OrdinalIgnoreCase))
         {
-            return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Failed, string.Empty);
+            return SuperRecoveryDownloadResult.Failed;
         }
         // All endpoints share one working name; the finally block deletes the file after each
         // failed attempt, so FileMode.CreateNew can succeed on the next one.
-        foreach (var endpoint in HttpsEndpointFailover.Order(expandOfficialEndpoints(release.SetupUri)))
+        foreach (var endpoint in HttpsEndpointFailover.Order([.. release.SetupUrls.SelectMany(expandOfficialEndpoints).Distinct()]))
         {
         // Reset on each attempt so only the attempt that moved the file skips the cleanup.
         var installerCommitted = false;
         try
         {
-            using var response = await HttpClient.GetAsync(
+            using var response = await _httpClient.GetAsync(
                 endpoint,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken);
@@ -128,8 +141,16 @@ internal sealed partial class SuperRecoveryDistributionService
                              FileOptions.Asynchronous))
             {
                 // The body streams to disk with no length limit; only the hash check below decides
-                // whether it is kept.
-                await source.CopyToAsync(target, cancellationToken);
+                // whether it is kept. Progress is measured against the size the index gives.
+                var buffer = new byte[81920];
+                long received = 0;
+                int read;
+                while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+                {
+                    await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                    received += read;
+                    progress.Report((int)Math.Min(100, received * 100 / release.SizeBytes));
+                }
             }
             // A hash mismatch moves on to the next endpoint without reporting a failure for this
             // one.
@@ -141,7 +162,7 @@ internal sealed partial class SuperRecoveryDistributionService
             moveKnownRandomInstaller(randomPart, setupPath);
             installerCommitted = true;
             HttpsEndpointFailover.ReportSuccess(endpoint);
-            return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Ready, setupPath);
+            return new SuperRecoveryDownloadResult(true, setupPath, release.Sha256);
         }
         catch (Exception exception) when (
             exception is HttpRequestException or JsonException or IOException or TaskCanceledException)
@@ -176,7 +197,16 @@ internal sealed partial class SuperRecoveryDistributionService
             }
         }
         }
-        return new SuperRecoveryDownloadResult(SuperRecoveryDownloadStatus.Failed, string.Empty);
+        return SuperRecoveryDownloadResult.Failed;
+    }
+
+    /// <summary>
+    /// The working file is known to sit in the download folder and to hold the verified download,
+    /// so it replaces any setup file left from an earlier download.
+    /// </summary>
+    private static void moveKnownRandomInstaller(string randomPartPath, string setupPath)
+    {
+        File.Move(randomPartPath, setupPath, overwrite: true);
     }
 
     /// <summary>
@@ -203,7 +233,7 @@ internal sealed partial class SuperRecoveryDistributionService
         {
         try
         {
-            using var response = await HttpClient.GetAsync(endpoint, cancellationToken);
+            using var response = await _httpClient.GetAsync(endpoint, cancellationToken);
             response.EnsureSuccessStatusCode();
             // 索引一定很小；先有界缓冲读取，避免异常端点以无界响应占用管理员进程内存。
             await response.Content.LoadIntoBufferAsync(1024 * 1024);

@@ -3,7 +3,7 @@ using SuperWatchDog.UI.Models;
 namespace SuperWatchDog.UI.Services;
 
 public sealed record SuperShredPlanResult(
-    SuperShredPlan Plan,
+    SuperShredPlan? Plan,
     IReadOnlyList<SuperShredRejectedTarget> RejectedTargets);
 
 /// <summary>

@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using SuperWatchDog.UI.Models;
 using SuperWatchDog.UI.Services;
 using WinFormsDialog = System.Windows.Forms.FolderBrowserDialog;
 using WinFormsDialogResult = System.Windows.Forms.DialogResult;
@@ -663,7 +664,7 @@ public partial class SuperShredPage : UserControl
                 ["failed"] = result.Failed.ToString(),
                 ["skipped"] = result.Skipped.ToString(),
                 ["folders"] = result.UndeletedDirectories.Count.ToString()
-            }, outcome: result.Failed + result.Skipped + result.UndeletedDirectories.Count > 0 ? "Warning" : result.Canceled ? "Info" : "Success");
+            }, level: result.Failed + result.Skipped + result.UndeletedDirectories.Count > 0 ? "Warning" : result.Canceled ? "Info" : "Success");
     }
 
     private void HandleUnexpectedFailure(Exception exception)
@@ -684,7 +685,7 @@ public partial class SuperShredPage : UserControl
         }
 
         LocalOperationLog.AppendEvent("SuperShred", "SuperShredFailed", "Logs.EventDetail.SuperShredFailed",
-            new Dictionary<string, string>(), outcome: "Warning", detail: exception.Message);
+            new Dictionary<string, string>(), level: "Warning", detail: exception.Message);
         SwdMessageDialog.Show(Window.GetWindow(this), Text("SuperShred.Result.Error.Detail"), Text("SuperShred.Result.Error.Title"),
             MessageBoxButton.OK, MessageBoxImage.Warning);
     }

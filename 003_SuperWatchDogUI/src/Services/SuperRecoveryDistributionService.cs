@@ -24,9 +24,22 @@ internal sealed partial class SuperRecoveryDistributionService
     /// One shared client for every request; the 30 second timeout covers each whole request,
     /// including a large installer download.
     /// </summary>
-    private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient SharedHttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private readonly HttpClient _httpClient;
     private const string UninstallRegistryPath =
         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SuperRecovery";
+
+    internal SuperRecoveryDistributionService() : this(SharedHttpClient)
+    {
+    }
+
+    /// <summary>
+    /// Tests hand in a client whose handler answers in the process, so no request leaves it.
+    /// </summary>
+    internal SuperRecoveryDistributionService(HttpClient httpClient)
+    {
+        _httpClient = httpClient;
+    }
 
     /// <summary>
     /// Any registry or path problem counts as not installed, and an entry whose executable is
@@ -103,17 +116,15 @@ internal sealed partial class SuperRecoveryDistributionService
         {
             return SuperRecoveryDownloadResult.Failed;
         }
-        // The release's locations are tried in order, each with its official alternates. All
-        // endpoints share one working name; the finally block deletes the file after each failed
-        // attempt, so FileMode.CreateNew can succeed on the next one.
-        foreach (var endpoint in HttpsEndpointFailover.Order(
-                     release.SetupUrls.SelectMany(expandOfficialEndpoints).Distinct().ToList()))
+        // All endpoints share one working name; the finally block deletes the file after each
+        // failed attempt, so FileMode.CreateNew can succeed on the next one.
+        foreach (var endpoint in HttpsEndpointFailover.Order([.. release.SetupUrls.SelectMany(expandOfficialEndpoints).Distinct()]))
         {
         // Reset on each attempt so only the attempt that moved the file skips the cleanup.
         var installerCommitted = false;
         try
         {
-            using var response = await HttpClient.GetAsync(
+            using var response = await _httpClient.GetAsync(
                 endpoint,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken);
@@ -130,15 +141,15 @@ internal sealed partial class SuperRecoveryDistributionService
                              FileOptions.Asynchronous))
             {
                 // The body streams to disk with no length limit; only the hash check below decides
-                // whether it is kept. Progress is the share of the size the index announced.
+                // whether it is kept. Progress is measured against the size the index gives.
                 var buffer = new byte[81920];
-                long copied = 0;
+                long received = 0;
                 int read;
                 while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
                 {
                     await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                    copied += read;
-                    progress.Report((int)Math.Min(100, copied * 100 / release.SizeBytes));
+                    received += read;
+                    progress.Report((int)Math.Min(100, received * 100 / release.SizeBytes));
                 }
             }
             // A hash mismatch moves on to the next endpoint without reporting a failure for this
@@ -213,7 +224,7 @@ internal sealed partial class SuperRecoveryDistributionService
         {
         try
         {
-            using var response = await HttpClient.GetAsync(endpoint, cancellationToken);
+            using var response = await _httpClient.GetAsync(endpoint, cancellationToken);
             response.EnsureSuccessStatusCode();
             // 索引一定很小；先有界缓冲读取，避免异常端点以无界响应占用管理员进程内存。
             await response.Content.LoadIntoBufferAsync(1024 * 1024);

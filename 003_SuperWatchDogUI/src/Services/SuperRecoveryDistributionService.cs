@@ -275,7 +275,7 @@ internal sealed partial class SuperRecoveryDistributionService
         return null;
     }
 
-    private sealed class ReleaseIndex
+    internal sealed class ReleaseIndex
     {
         public int Schema { get; init; }
         public string Product { get; init; } = string.Empty;
@@ -284,7 +284,7 @@ internal sealed partial class SuperRecoveryDistributionService
         public SetupInfo? Setup { get; init; }
     }
 
-    private sealed class SetupInfo
+    internal sealed class SetupInfo
     {
         public string Url { get; init; } = string.Empty;
         public string MirrorUrl { get; init; } = string.Empty;

@@ -5,8 +5,8 @@ using SuperWatchDog.Shared.Diagnostics;
 namespace SuperWatchDog.UI.Services;
 
 /// <summary>
-/// Reads this app's release index, which has the shape of the SuperRecovery index, and compares
-/// its version with the running one.
+/// Reads this app's release index, which has the shape of the SuperRecovery index and is read
+/// with its classes, and compares its version with the running one.
 /// </summary>
 internal static class UpdateCheckService
 {
@@ -75,7 +75,7 @@ internal static class UpdateCheckService
     {
         try
         {
-            var index = JsonSerializer.Deserialize<ReleaseIndex>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            var index = JsonSerializer.Deserialize<SuperRecoveryDistributionService.ReleaseIndex>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (index?.Schema == 1
                 && index.Product == "SuperWatchDog"
                 && index.Channel == "stable"
@@ -91,21 +91,5 @@ internal static class UpdateCheckService
         {
         }
         return null;
-    }
-
-    private sealed class ReleaseIndex
-    {
-        public int Schema { get; init; }
-        public string Product { get; init; } = string.Empty;
-        public string Channel { get; init; } = string.Empty;
-        public string Version { get; init; } = string.Empty;
-        public SetupInfo? Setup { get; init; }
-    }
-
-    private sealed class SetupInfo
-    {
-        public string Url { get; init; } = string.Empty;
-        public string Sha256 { get; init; } = string.Empty;
-        public long SizeBytes { get; init; }
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 
 namespace SuperWatchDog.UI.Views;
 
@@ -15,6 +16,8 @@ internal static class DialogUi
     public static Brush MutedTextBrush { get; } = Frozen(Color.FromRgb(81, 104, 98));
     private static Brush SurfaceBrush { get; } = Frozen(Color.FromRgb(251, 253, 252));
     private static Brush BorderBrush { get; } = Frozen(Color.FromRgb(207, 220, 215));
+    private static Brush CardBorderBrush { get; } = Frozen(Color.FromRgb(215, 230, 223));
+    private static readonly Color ShadowColor = Color.FromRgb(16, 34, 28);
 
     /// <summary>
     /// Dialogs keep the system title bar, so they can always be moved and closed the usual way.
@@ -86,6 +89,64 @@ internal static class DialogUi
             }
         };
         return item;
+    }
+
+    /// <summary>
+    /// The white card the code-built pages group their sections on.
+    /// </summary>
+    public static Border CreateCard(UIElement child)
+    {
+        return new Border
+        {
+            Padding = new Thickness(18, 12, 18, 12),
+            CornerRadius = new CornerRadius(12),
+            Background = Brushes.White,
+            BorderBrush = CardBorderBrush,
+            BorderThickness = new Thickness(1),
+            Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 1, Direction = 270, Color = ShadowColor, Opacity = 0.055 },
+            Child = child
+        };
+    }
+
+    public static TextBlock CreateTitle(string text)
+    {
+        return new TextBlock
+        {
+            Text = text,
+            FontSize = 14,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = TextBrush,
+            TextWrapping = TextWrapping.Wrap
+        };
+    }
+
+    public static TextBlock CreateMutedText(string text)
+    {
+        return new TextBlock
+        {
+            Text = text,
+            FontSize = 12.5,
+            Foreground = MutedTextBrush,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextWrapping = TextWrapping.Wrap
+        };
+    }
+
+    /// <summary>
+    /// A page button; the left margin spaces buttons set side by side in a row.
+    /// </summary>
+    public static Button CreateButton(string content, string styleKey)
+    {
+        return new Button
+        {
+            Content = content,
+            MinWidth = 88,
+            Height = 32,
+            Margin = new Thickness(10, 0, 0, 0),
+            Padding = new Thickness(12, 0, 12, 0),
+            Style = (Style)Application.Current.FindResource(styleKey),
+            FontWeight = FontWeights.SemiBold
+        };
     }
 
     public static void StyleTextBox(TextBox textBox)

@@ -92,6 +92,19 @@ internal static class DialogUi
     }
 
     /// <summary>
+    /// The page frame the Settings page sets up: full width, top-aligned, its font, crisp edges.
+    /// </summary>
+    public static void ApplyPageLayout(UserControl page)
+    {
+        page.HorizontalAlignment = HorizontalAlignment.Stretch;
+        page.VerticalAlignment = VerticalAlignment.Top;
+        page.Background = Brushes.Transparent;
+        page.FontFamily = new FontFamily("Microsoft YaHei UI");
+        page.UseLayoutRounding = true;
+        page.SnapsToDevicePixels = true;
+    }
+
+    /// <summary>
     /// The white card the code-built pages group their sections on.
     /// </summary>
     public static Border CreateCard(UIElement child)

@@ -23,12 +23,7 @@ internal sealed class AboutPage : UserControl
     {
         _i18n = i18n;
         _updateCoordinator = updateCoordinator;
-        HorizontalAlignment = HorizontalAlignment.Stretch;
-        VerticalAlignment = VerticalAlignment.Top;
-        Background = Brushes.Transparent;
-        FontFamily = new FontFamily("Microsoft YaHei UI");
-        UseLayoutRounding = true;
-        SnapsToDevicePixels = true;
+        DialogUi.ApplyPageLayout(this);
 
         var stack = new StackPanel();
         stack.Children.Add(new TextBlock

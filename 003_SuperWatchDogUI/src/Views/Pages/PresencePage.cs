@@ -62,12 +62,7 @@ internal sealed class PresencePage : UserControl, IUnsavedChangesPage
         _i18n = i18n;
         _presenceMonitor = presenceMonitor;
         _featureGate = featureGate;
-        HorizontalAlignment = HorizontalAlignment.Stretch;
-        VerticalAlignment = VerticalAlignment.Top;
-        Background = Brushes.Transparent;
-        FontFamily = new FontFamily("Microsoft YaHei UI");
-        UseLayoutRounding = true;
-        SnapsToDevicePixels = true;
+        DialogUi.ApplyPageLayout(this);
         Height = 586;
 
         // Turning a trigger off is never gated, so a trigger kept from an earlier licence can

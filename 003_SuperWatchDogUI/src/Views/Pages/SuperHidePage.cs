@@ -42,12 +42,7 @@ internal sealed class SuperHidePage : UserControl
         _i18n = i18n;
         _superHideWindowService = superHideWindowService;
         _featureGate = featureGate;
-        HorizontalAlignment = HorizontalAlignment.Stretch;
-        VerticalAlignment = VerticalAlignment.Top;
-        Background = Brushes.Transparent;
-        FontFamily = new FontFamily("Microsoft YaHei UI");
-        UseLayoutRounding = true;
-        SnapsToDevicePixels = true;
+        DialogUi.ApplyPageLayout(this);
         Height = 586;
 
         // A folder disguised with a shell class id shows that class's own icon, so none is set.

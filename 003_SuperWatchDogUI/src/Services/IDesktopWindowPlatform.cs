@@ -8,7 +8,10 @@ internal interface IDesktopWindowPlatform
 {
     bool TryRequestShellShowDesktop();
 
-    DesktopWindowSnapshot CaptureVisibleApplicationWindows();
+    /// <summary>
+    /// SuperHide includes minimized windows, since the minimize action may run before it.
+    /// </summary>
+    DesktopWindowSnapshot CaptureVisibleApplicationWindows(bool includeMinimized = false);
 
     bool RequestMinimize(IntPtr windowHandle, bool force);
 

@@ -60,7 +60,7 @@ internal sealed class SuperHideWindowService
             return SuperHideExecutionResult.Skipped;
         }
 
-        var hiddenWindows = _platform.CaptureVisibleApplicationWindows().TargetWindows
+        var hiddenWindows = _platform.CaptureVisibleApplicationWindows(includeMinimized: true).TargetWindows
             .Where(window => processNames.Contains(_platform.ProcessNameOf(window)))
             .Where(window => _platform.RequestHide(window))
             .ToList();

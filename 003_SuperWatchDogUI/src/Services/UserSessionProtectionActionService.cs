@@ -162,6 +162,7 @@ internal sealed class UserSessionProtectionActionService
     private void CloseVaultExplorerWindows(string vaultListJson)
     {
         var vaultRoots = VaultListParser.Parse(vaultListJson)
+            .Where(VaultUiFormatter.IsVaultMounted)
             .Select(vault => vault.MountLetter.Trim().TrimEnd(':', '\\'))
             .Where(letter => letter.Length == 1 && char.IsLetter(letter[0]))
             .Select(letter => $"{char.ToUpperInvariant(letter[0])}:\\")

@@ -92,7 +92,7 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
         }
     }
 
-    public DesktopWindowSnapshot CaptureVisibleApplicationWindows()
+    public DesktopWindowSnapshot CaptureVisibleApplicationWindows(bool includeMinimized = false)
     {
         var enumeratedWindowCount = 0;
         var targets = new HashSet<IntPtr>();
@@ -103,7 +103,7 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
             (windowHandle, _) =>
             {
                 enumeratedWindowCount += 1;
-                var target = NormalizeApplicationWindow(windowHandle);
+                var target = NormalizeApplicationWindow(windowHandle, includeMinimized);
                 if (target != IntPtr.Zero)
                 {
                     targets.Add(target);
@@ -187,9 +187,9 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
     /// Collapses owned windows onto their root owner, so a dialog and its main window yield one
     /// target; the HashSet removes the duplicates.
     /// </summary>
-    private static IntPtr NormalizeApplicationWindow(IntPtr windowHandle)
+    private static IntPtr NormalizeApplicationWindow(IntPtr windowHandle, bool includeMinimized)
     {
-        if (!IsEligibleVisibleWindow(windowHandle))
+        if (!IsEligibleVisibleWindow(windowHandle, includeMinimized))
         {
             return IntPtr.Zero;
         }
@@ -197,7 +197,7 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
         var owner = GetAncestor(windowHandle, GetAncestorFlag.RootOwner);
         // The owner is used only if it is itself eligible; a hidden or minimized owner leaves the
         // visible owned window as the target.
-        if (owner != IntPtr.Zero && IsEligibleVisibleWindow(owner))
+        if (owner != IntPtr.Zero && IsEligibleVisibleWindow(owner, includeMinimized))
         {
             return owner;
         }
@@ -205,11 +205,11 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
         return windowHandle;
     }
 
-    private static bool IsEligibleVisibleWindow(IntPtr windowHandle)
+    private static bool IsEligibleVisibleWindow(IntPtr windowHandle, bool includeMinimized)
     {
         if (windowHandle == IntPtr.Zero ||
             !IsWindowVisible(windowHandle) ||
-            IsIconic(windowHandle) ||
+            (!includeMinimized && IsIconic(windowHandle)) ||
             IsWindowCloaked(windowHandle))
         {
             return false;

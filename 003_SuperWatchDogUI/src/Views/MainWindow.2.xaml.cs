@@ -61,6 +61,7 @@ public partial class MainWindow : Window
         if (response.Success)
         {
             _isCreatingVault = false;
+            _vaultCreatePage = null;
             ApplyVaultResponsePayload(response);
             if (response.Payload.TryGetValue("vaultId", out var vaultId) && !string.IsNullOrWhiteSpace(vaultId))
             {

@@ -599,6 +599,7 @@ public partial class MainWindow : Window
         }
 
         _isCreatingVault = false;
+        _vaultCreatePage = null;
         ApplyVaultResponsePayload(response);
         _unconfirmedCreatePromptShown = false;
         if (response.Payload.TryGetValue("vaultId", out var vaultId) && !string.IsNullOrWhiteSpace(vaultId))

@@ -86,8 +86,11 @@ public sealed class ProtectionRunTests : IAsyncLifetime
     {
         public List<nint> Hidden { get; } = new();
 
-        public DesktopWindowSnapshot CaptureVisibleApplicationWindows() =>
-            new(true, windows.Length, windows.Select(window => window.Handle).ToList());
+        /// <summary>
+        /// The last window is minimized, as the minimize action leaves it before SuperHide runs.
+        /// </summary>
+        public DesktopWindowSnapshot CaptureVisibleApplicationWindows(bool includeMinimized) =>
+            new(true, windows.Length, windows.SkipLast(includeMinimized ? 0 : 1).Select(window => window.Handle).ToList());
 
         public string ProcessNameOf(IntPtr windowHandle) => windows.Single(window => window.Handle == windowHandle).ProcessName;
 

@@ -53,7 +53,7 @@ public sealed class SystemShowDesktopExecutorTests
 
         public bool TryRequestShellShowDesktop() => false;
 
-        public DesktopWindowSnapshot CaptureVisibleApplicationWindows() =>
+        public DesktopWindowSnapshot CaptureVisibleApplicationWindows(bool includeMinimized) =>
             new(available, _visible.Count, available ? _visible.Keys.ToList() : []);
 
         public bool RequestMinimize(IntPtr windowHandle, bool force)

@@ -1,6 +1,8 @@
 // Stand-in for the SuperWatchDog background service and the vision agent, not the real ones: it
 // keeps its state in memory and does no vault encryption, device watching or protection of its own.
 using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using SuperWatchDog.Shared.Ipc;
@@ -72,12 +74,22 @@ public sealed partial class ServiceStandIn : IAsyncDisposable
         await Task.WhenAll(clients);
     }
 
-    private static NamedPipeServerStream NewServerInstance(string pipeName) => new(
-        pipeName,
-        PipeDirection.InOut,
-        NamedPipeServerStream.MaxAllowedServerInstances,
-        PipeTransmissionMode.Byte,
-        PipeOptions.Asynchronous);
+    /// <summary>
+    /// The UI starts this program elevated (--ensure-service runs as administrator), so on
+    /// Windows the pipes let signed-in users in, as a service's pipes must.
+    /// </summary>
+    private static NamedPipeServerStream NewServerInstance(string pipeName)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return new(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        }
+
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
+        return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+    }
 
     private static async Task AnswerAsync(NamedPipeServerStream pipe, Func<string, string> handle)
     {

@@ -280,14 +280,20 @@ internal static partial class SwdMessageDialog
 
     internal static void ApplyEnglishFallback(DependencyObject root)
     {
+        // Only changed texts are written, so bound or formatted texts that need no fallback keep
+        // their bindings and runs.
         foreach (var textBlock in FindChildren<TextBlock>(root))
         {
-            textBlock.Text = Sanitize(textBlock.Text);
+            var text = Sanitize(textBlock.Text);
+            if (text != textBlock.Text)
+            {
+                textBlock.Text = text;
+            }
         }
 
         foreach (var button in FindChildren<Button>(root))
         {
-            if (button.Content is string content)
+            if (button.Content is string content && Sanitize(content) != content)
             {
                 button.Content = Sanitize(content);
             }

@@ -12,10 +12,37 @@ public sealed partial class ServiceStandIn
     private static readonly string MachineHash =
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName)))[..32];
 
-    // Trigger settings, protection actions and SuperHide settings start empty and hold what the UI
-    // saved; the UI's pages fill in their own defaults for missing keys.
-    private readonly Dictionary<string, string> _triggers = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _actions = new(StringComparer.OrdinalIgnoreCase);
+    // Trigger settings and protection actions start with the defaults the Presence and Policy
+    // pages show for missing keys, SuperHide settings empty; each then holds what the UI saved.
+    private readonly Dictionary<string, string> _triggers = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["triggers.usb.enabled"] = "true",
+        ["triggers.bluetooth.enabled"] = "false",
+        ["triggers.manual.enabled"] = "true",
+        ["triggers.manual.hotkey"] = "Ctrl + Alt + K",
+        ["triggers.camera.enabled"] = "false",
+        ["triggers.gesture.enabled"] = "false",
+        ["triggers.idle.enabled"] = "false"
+    };
+    private readonly Dictionary<string, string> _actions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["actions.lockWindows"] = "true",
+        ["actions.minimizeDesktopWindows"] = "true",
+        ["actions.runSuperHide"] = "true",
+        ["actions.turnOffDisplay"] = "false",
+        ["actions.closeVaultExplorerWindows"] = "true",
+        ["actions.lockVault"] = "true",
+        ["actions.forceLockVault"] = "false",
+        ["actions.dismountVault"] = "true",
+        ["actions.forceDismountVault"] = "false",
+        ["actions.clearClipboard"] = "false",
+        ["actions.clearWindowsActivity"] = "false",
+        ["actions.clearBrowserActivity"] = "false",
+        ["actions.clearRecentFolderHistory"] = "false",
+        ["actions.powerAction"] = "none",
+        ["execution.countdownEnabled"] = "true",
+        ["execution.countdownSeconds"] = "3"
+    };
     private readonly Dictionary<string, string> _superHide = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, string>? _pendingEvent;
 
@@ -60,7 +87,7 @@ public sealed partial class ServiceStandIn
         "CreateVault" => CreateVault(payload),
         "OpenVault" => OpenVault(payload),
         "LockVault" => SetVaultStatus(payload, "Locked", "Vault.Lock.Succeeded"),
-        "DismountVault" => SetVaultStatus(payload, "Closed", "Vault.Dismount.Succeeded"),
+        "DismountVault" => SetVaultStatus(payload, "Dismounted", "Vault.Dismount.Succeeded"),
         "OpenVaultWithRecoveryKey" => OpenVaultWithRecoveryKey(payload),
         "ChangeVaultPassword" => ChangeVaultPassword(payload),
         "ConfirmRecoveryKeySaved" => ConfirmRecoveryKeySaved(payload),
@@ -220,7 +247,7 @@ public sealed partial class ServiceStandIn
         var lockVault = Flag(actions, "actions.lockVault") || Flag(actions, "actions.forceLockVault");
         foreach (var vault in _vaults.Where(vault => vault.Status is "Opened" or "Locked"))
         {
-            vault.Status = dismount ? "Closed" : lockVault ? "Locked" : vault.Status;
+            vault.Status = dismount ? "Dismounted" : lockVault ? "Locked" : vault.Status;
         }
 
         return Ok(reply, "Protection.Execute.Succeeded");

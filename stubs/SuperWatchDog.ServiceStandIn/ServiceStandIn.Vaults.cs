@@ -19,8 +19,11 @@ public sealed partial class ServiceStandIn
         public string Path { get; init; } = "";
         public string SizeBytes { get; init; } = "";
         public string MountLetter { get; set; } = "";
-        /// <summary>Opened (mounted and unlocked), Locked (mounted, locked) or Closed.</summary>
-        public string Status { get; set; } = "Closed";
+        /// <summary>
+        /// Opened (mounted and unlocked), Locked (mounted, locked), NotOpened (created or added,
+        /// never mounted) or Dismounted.
+        /// </summary>
+        public string Status { get; set; } = "NotOpened";
         public bool RecoveryKeySavePending { get; set; }
         /// <summary>Created, but its recovery key is not confirmed as saved yet.</summary>
         public bool Unconfirmed { get; set; }
@@ -292,7 +295,7 @@ public sealed partial class ServiceStandIn
     }
 
     /// <summary>
-    /// Lock keeps a dismounted vault closed; dismount closes it whatever its state.
+    /// Lock leaves a vault that is not open as it is; dismount dismounts it whatever its state.
     /// </summary>
     private IpcResponse SetVaultStatus(Dictionary<string, string> payload, string status, string messageKey)
     {
@@ -301,7 +304,7 @@ public sealed partial class ServiceStandIn
             return NotRegistered(payload);
         }
 
-        if (status == "Closed" || vault.Status == "Opened")
+        if (status == "Dismounted" || vault.Status == "Opened")
         {
             vault.Status = status;
         }

@@ -48,7 +48,7 @@ public sealed class VaultRoundTripTests : IAsyncLifetime
         Assert.True(created.Success);
         Assert.False(string.IsNullOrWhiteSpace(created.SensitivePayload["recoveryPassword"]));
         Assert.True(confirmed.Success);
-        Assert.Equal("Closed", closed!.Status);
+        Assert.Equal("NotOpened", closed!.Status);
         Assert.False(closed.RecoveryKeySavePending);
         Assert.EndsWith("Work.dogvault", closed.Path);
         Assert.False(refused.Success);

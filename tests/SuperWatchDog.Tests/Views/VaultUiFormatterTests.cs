@@ -29,7 +29,7 @@ public sealed class VaultUiFormatterTests
     [Theory]
     [InlineData("opened", true, true, false)]
     [InlineData("Locked", true, true, false)]
-    [InlineData("Closed", false, true, false)]
+    [InlineData("NotOpened", false, true, false)]
     [InlineData("MISSING", false, false, true)]
     [InlineData("Unconfigured", false, false, false)]
     public void StatusDecidesMountedEnabledAndMissing(string status, bool mounted, bool enabled, bool missing)

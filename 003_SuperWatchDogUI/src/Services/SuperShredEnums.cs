@@ -2,7 +2,6 @@ namespace SuperWatchDog.UI.Services;
 
 public enum SuperShredProgressStage
 {
-    Preparing,
     Deleting,
     Finalizing
 }

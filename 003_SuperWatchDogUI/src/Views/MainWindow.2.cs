@@ -705,7 +705,7 @@ public partial class MainWindow
             }
 
             SelectAdjacentVault(1);
-            await LoadStatusAsync(AppPage.Status);
+            await LoadStatusAsync(null);
         };
         _vaultCarouselTimer.Start();
     }

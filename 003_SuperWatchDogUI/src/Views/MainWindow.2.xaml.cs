@@ -90,10 +90,10 @@ public partial class MainWindow : Window
         }
 
         // The protection setup prompt appears only for interactive successful adds. Accepting it
-        // moves to the Policy status page and reports true.
+        // moves to the page the prompt chose and reports true.
         if (showCompletion && response.Success && PromptVaultProtectionSetupIfNeeded())
         {
-            await LoadStatusAsync(AppPage.Policy);
+            await LoadStatusAsync(null);
             return true;
         }
 
@@ -807,7 +807,7 @@ public partial class MainWindow : Window
                         // go to the protection setup pages.
                         if (PromptVaultProtectionSetupIfNeeded())
                         {
-                            await LoadStatusAsync(AppPage.Policy);
+                            await LoadStatusAsync(null);
                             return;
                         }
                     }
@@ -860,8 +860,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Returns true only when the user accepted and navigation has happened, so callers load the
-    /// Policy page instead of the Vault page. When both actions and triggers are missing, actions
+    /// Returns true only when the user accepted and navigation has happened, so callers render the
+    /// page it chose instead of the Vault page. When both actions and triggers are missing, actions
     /// are shown first.
     /// </summary>
     private bool PromptVaultProtectionSetupIfNeeded()

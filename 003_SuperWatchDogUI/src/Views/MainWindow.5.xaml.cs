@@ -642,7 +642,9 @@ public partial class MainWindow
         if (IsExitBlockedByVaultCommand())
         {
             e.Cancel = true;
-            ShowVaultCommandExitBlockedMessage();
+            // WPF opens no window owned by one that is still closing, so the message waits until
+            // the close has been refused.
+            Dispatcher.BeginInvoke(ShowVaultCommandExitBlockedMessage);
             return;
         }
 

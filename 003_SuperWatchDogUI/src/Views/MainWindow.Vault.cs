@@ -178,6 +178,7 @@ public partial class MainWindow
         }
 
         _isCreatingVault = false;
+        _vaultCreatePage = null;
         // An id that is not in the list counts as index 0, so the step moves relative to the first
         // vault.
         var currentIndex = vaults.FindIndex(item => item.Id == _selectedVaultId);

@@ -5,7 +5,8 @@ internal enum ShredVisualState
     Idle,
     Preparing,
     Running,
-    Deleting,
+    // The page sets Running while it shreds, and the visual animates it as Deleting.
+    Deleting = Running,
     Finalizing,
     Stopping,
     Stopped,

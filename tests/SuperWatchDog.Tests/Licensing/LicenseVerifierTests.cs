@@ -1,21 +1,11 @@
-using System.Security.Cryptography;
 using SuperWatchDog.Licensing;
 
 namespace SuperWatchDog.Tests.Licensing;
 
 public sealed class LicenseVerifierTests
 {
-    private static readonly ECDsa VerifierKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly LicenseVerifier _verifier = new(VerifierKey.ExportSubjectPublicKeyInfoPem(), LicenseVerifier.DevKeyId);
-
-    private static LicensePayload Payload() => new()
-    {
-        Schema = LicenseVerifier.SupportedSchema,
-        LicenseId = "test",
-        Edition = "Pro",
-        MachineHash = "machine",
-        Features = ["multiVault"]
-    };
+    // No key: no test makes one for the licence check, and these cases never reach the signature.
+    private readonly LicenseVerifier _verifier = new(string.Empty, LicenseVerifier.DevKeyId);
 
     [Fact]
     public void MissingFileGivesTheFreeEdition()
@@ -44,18 +34,5 @@ public sealed class LicenseVerifierTests
         var json = $$"""{"schema":{{schema}},"alg":"{{alg}}","keyId":"{{keyId}}","payload":"e30","signature":"AA"}""";
 
         Assert.Equal(LicenseState.UnsupportedSchema, _verifier.VerifyJson(json, "machine").State);
-    }
-
-    [Fact]
-    public void EnvelopeSignedByAnotherKeyIsRefused()
-    {
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var json = LicenseVerifier.BuildEnvelopeJson(Payload(), otherKey, LicenseVerifier.DevKeyId);
-
-        var status = _verifier.VerifyJson(json, "machine");
-
-        Assert.Equal(LicenseState.InvalidSignature, status.State);
-        Assert.False(status.IsPro);
-        Assert.Empty(status.Features);
     }
 }

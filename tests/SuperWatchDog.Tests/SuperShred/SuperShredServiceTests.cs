@@ -60,6 +60,8 @@ public sealed class SuperShredServiceTests : IDisposable
         var last = progress.Reports[^1];
         Assert.Equal((3, 3, 3010L), (last.CompletedFiles, last.TotalFiles, last.CompletedBytes));
         Assert.Contains(progress.Reports, report => report.Stage == SuperShredProgressStage.Deleting && report.CurrentPath == files[0]);
+        // The page matches every reported path against its rows, and an empty one throws there.
+        Assert.All(progress.Reports, report => Assert.Contains(report.CurrentPath, files.Concat(plan.Directories)));
     }
 
     [Fact]

@@ -118,41 +118,40 @@ public sealed partial class ServiceStandIn
             return PasswordRequired();
         }
 
-        if (_vaults.Exists(vault => string.Equals(vault.Path, path, StringComparison.OrdinalIgnoreCase)))
+        if (FindByPath(path) is not null)
         {
             return Fail("SWD_VAULT_PATH_IN_USE", "Vault.Create.PathInUse");
         }
 
         // The payload's vaultId names the vault selected in the UI, not the new one.
-        var created = new Vault
-        {
-            Name = Value(payload, "vaultName"),
-            Path = path,
-            SizeBytes = Value(payload, "sizeBytes"),
-            MountLetter = Value(payload, "mountLetter", "S"),
-            Unconfirmed = true
-        };
-        _vaults.Add(created);
+        var created = AddVault(payload, path);
+        created.Unconfirmed = true;
         return WithNewRecoveryKey(created, password, "Vault.Create.Succeeded");
     }
 
     private IpcResponse AddExistingVault(Dictionary<string, string> payload)
     {
         var path = Value(payload, "vaultPath");
-        var vault = _vaults.Find(item => string.Equals(item.Path, path, StringComparison.OrdinalIgnoreCase));
-        if (vault is null)
-        {
-            vault = new Vault
-            {
-                Name = Value(payload, "vaultName"),
-                Path = path,
-                SizeBytes = Value(payload, "sizeBytes"),
-                MountLetter = Value(payload, "mountLetter", "S")
-            };
-            _vaults.Add(vault);
-        }
+        return VaultReply(FindByPath(path) ?? AddVault(payload, path), "Vault.AddExisting.Succeeded");
+    }
 
-        return VaultReply(vault, "Vault.AddExisting.Succeeded");
+    private Vault? FindByPath(string path) =>
+        _vaults.Find(vault => string.Equals(vault.Path, path, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// A vault entry as CreateVault and AddExistingVault describe it, not mounted yet.
+    /// </summary>
+    private Vault AddVault(Dictionary<string, string> payload, string path)
+    {
+        var vault = new Vault
+        {
+            Name = Value(payload, "vaultName"),
+            Path = path,
+            SizeBytes = Value(payload, "sizeBytes"),
+            MountLetter = Value(payload, "mountLetter", "S")
+        };
+        _vaults.Add(vault);
+        return vault;
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ namespace SuperWatchDog.Stubs;
 /// </summary>
 public sealed partial class ServiceStandIn : IAsyncDisposable
 {
-    public const string ServicePipeName = "SuperWatchDog.Service";
+    public const string ServicePipeName = NamedPipeIpcClient.PipeName;
     public const string AgentPipeName = "SuperWatchDog.VisionAgent";
     public const string NotifyPipeName = "SuperWatchDog.UI.Notify";
     private const int MaxLogEntries = 500;

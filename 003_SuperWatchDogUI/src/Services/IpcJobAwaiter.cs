@@ -35,7 +35,7 @@ internal static class IpcJobAwaiter
             await Task.Delay(PollInterval);
             response = await ipcClient.SendAsync(new IpcRequest
             {
-                Command = "QueryServiceJob",
+                Command = IpcCommands.QueryServiceJob,
                 Payload = new Dictionary<string, string> { ["jobId"] = jobId }
             });
             // An unknown job or a lost service ends the wait with that failure.

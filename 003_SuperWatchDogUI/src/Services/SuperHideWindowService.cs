@@ -1,4 +1,5 @@
 using SuperWatchDog.Shared.Ipc;
+using static SuperWatchDog.UI.Services.UnifiedProtectionConfiguration;
 
 namespace SuperWatchDog.UI.Services;
 
@@ -92,11 +93,5 @@ internal sealed class SuperHideWindowService
             0,
             restoredCount,
             restoredCount == 0 ? string.Empty : _i18n.GetString("Logs.Result.Completed"));
-    }
-
-    private static bool Flag(IReadOnlyDictionary<string, string> payload, string key)
-    {
-        return payload.TryGetValue(key, out var value) &&
-            (string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1");
     }
 }

@@ -107,7 +107,7 @@ internal static class UnifiedProtectionConfiguration
     /// Only "true" in any case or exactly "1" is on; "yes", "0" or whitespace-padded values are
     /// off.
     /// </summary>
-    private static bool Flag(IReadOnlyDictionary<string, string> payload, string key)
+    internal static bool Flag(IReadOnlyDictionary<string, string> payload, string key)
     {
         return payload.TryGetValue(key, out var value)
             && (string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1");

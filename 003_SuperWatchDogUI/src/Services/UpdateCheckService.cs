@@ -21,9 +21,17 @@ internal static class UpdateCheckService
         return version.Split('+')[0];
     }
 
+    /// <summary>
+    /// The running version without a pre-release suffix, as the release index compares it.
+    /// </summary>
+    internal static Version CurrentVersion()
+    {
+        return Version.Parse(CurrentAppVersion().Split('-')[0]);
+    }
+
     internal static bool IsNewer(SuperRecoveryRelease release)
     {
-        return release.Version > Version.Parse(CurrentAppVersion().Split('-')[0]);
+        return release.Version > CurrentVersion();
     }
 
     /// <summary>

@@ -97,7 +97,7 @@ internal sealed class UpdateCoordinator : IDisposable
             return await UpdateCheckService.GetLatestAsync(_lifetime.Token);
         }
 
-        var current = Version.Parse(UpdateCheckService.CurrentAppVersion().Split('-')[0]);
+        var current = UpdateCheckService.CurrentVersion();
         return previewState.Trim().ToLowerInvariant() switch
         {
             "available" => new SuperRecoveryRelease(new Version(current.Major, current.Minor, current.Build + 1), [], 0, string.Empty),

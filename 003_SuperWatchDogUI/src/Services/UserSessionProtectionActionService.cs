@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
 using SuperWatchDog.UI.Views;
+using static SuperWatchDog.UI.Services.UnifiedProtectionConfiguration;
 
 namespace SuperWatchDog.UI.Services;
 
@@ -212,15 +213,6 @@ internal sealed class UserSessionProtectionActionService
     private static object? Invoke(object? target, string name, BindingFlags kind, params object?[] args)
     {
         return target?.GetType().InvokeMember(name, kind, binder: null, target, args);
-    }
-
-    /// <summary>
-    /// "true" in any casing or "1", as in the cleanup service, so both payload shapes count.
-    /// </summary>
-    private static bool Flag(IReadOnlyDictionary<string, string> payload, string key)
-    {
-        return payload.TryGetValue(key, out var value) &&
-            (string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1");
     }
 
     private static string Value(IReadOnlyDictionary<string, string> payload, string key)

@@ -14,8 +14,8 @@ internal static class DialogUi
 
     public static Brush TextBrush { get; } = Frozen(Color.FromRgb(20, 41, 35));
     public static Brush MutedTextBrush { get; } = Frozen(Color.FromRgb(81, 104, 98));
-    private static Brush SurfaceBrush { get; } = Frozen(Color.FromRgb(251, 253, 252));
-    private static Brush BorderBrush { get; } = Frozen(Color.FromRgb(207, 220, 215));
+    public static Brush SurfaceBrush { get; } = Frozen(Color.FromRgb(251, 253, 252));
+    public static Brush BorderBrush { get; } = Frozen(Color.FromRgb(207, 220, 215));
     private static Brush CardBorderBrush { get; } = Frozen(Color.FromRgb(215, 230, 223));
     private static readonly Color ShadowColor = Color.FromRgb(16, 34, 28);
 
@@ -121,6 +121,49 @@ internal static class DialogUi
         };
     }
 
+    /// <summary>
+    /// The same card without its shadow, for cards that sit side by side or inside a form.
+    /// </summary>
+    public static Border CreateFlatCard(UIElement child, Thickness padding)
+    {
+        return new Border
+        {
+            Padding = padding,
+            CornerRadius = new CornerRadius(12),
+            Background = Brushes.White,
+            BorderBrush = CardBorderBrush,
+            BorderThickness = new Thickness(1),
+            Child = child
+        };
+    }
+
+    /// <summary>
+    /// The heading at the top of a dialog or form.
+    /// </summary>
+    public static TextBlock CreateDialogTitle(string text)
+    {
+        return new TextBlock
+        {
+            Text = text,
+            FontSize = 18,
+            FontWeight = FontWeights.SemiBold,
+            Foreground = TextBrush
+        };
+    }
+
+    public static TextBlock CreateBodyText(string text, Thickness margin)
+    {
+        return new TextBlock
+        {
+            Text = text,
+            FontSize = 13,
+            LineHeight = 20,
+            TextWrapping = TextWrapping.Wrap,
+            Foreground = MutedTextBrush,
+            Margin = margin
+        };
+    }
+
     public static TextBlock CreateTitle(string text)
     {
         return new TextBlock
@@ -162,6 +205,17 @@ internal static class DialogUi
         };
     }
 
+    public static PasswordBox CreatePasswordBox()
+    {
+        return new PasswordBox
+        {
+            FontSize = 13,
+            MinHeight = 34,
+            Padding = new Thickness(8, 4, 8, 4),
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+    }
+
     public static void StyleTextBox(TextBox textBox)
     {
         textBox.FontSize = 13;
@@ -174,7 +228,7 @@ internal static class DialogUi
         textBox.VerticalContentAlignment = VerticalAlignment.Center;
     }
 
-    private static Brush Frozen(Color color)
+    public static Brush Frozen(Color color)
     {
         var brush = new SolidColorBrush(color);
         brush.Freeze();

@@ -626,7 +626,7 @@ public partial class MainWindow
 
     private void NewVaultButton_OnClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        // The first vault is always free. Adding another needs the UnlimitedVaults feature, and
+        // The first vault is always free. Adding another needs the MultiVault feature, and
         // the gate may show its own prompt before refusing.
         if (CurrentVaults().Count >= 1 && !_featureGate.EnsureFeature(LicenseFeature.MultiVault, this))
         {

@@ -10,7 +10,6 @@ namespace SuperWatchDog.UI.Views;
 /// </summary>
 internal sealed class StatusPage : UserControl
 {
-    private static readonly Brush CardBorderBrush = new SolidColorBrush(Color.FromRgb(215, 230, 223));
     private static readonly Brush GoodBrush = new SolidColorBrush(Color.FromRgb(21, 155, 87));
     private static readonly Brush WarningBrush = new SolidColorBrush(Color.FromRgb(184, 110, 30));
 
@@ -90,7 +89,7 @@ internal sealed class StatusPage : UserControl
         primary.Click += _model.OnPrimaryAction;
         Grid.SetColumn(primary, 1);
         grid.Children.Add(primary);
-        return CreateCard(grid, new Thickness(28, 24, 28, 24));
+        return DialogUi.CreateFlatCard(grid, new Thickness(28, 24, 28, 24));
     }
 
     /// <summary>
@@ -126,7 +125,7 @@ internal sealed class StatusPage : UserControl
             panel.Children.Add(carousel);
         }
 
-        var card = CreateCard(panel, new Thickness(20));
+        var card = DialogUi.CreateFlatCard(panel, new Thickness(20));
         card.MouseEnter += (_, _) => _model.OnCarouselPause();
         card.MouseLeave += (_, _) => _model.OnCarouselResume();
         return card;
@@ -147,7 +146,7 @@ internal sealed class StatusPage : UserControl
             panel.Children.Add(CreateLine(string.Format(_text("Status.Card.Device.Counts"), _model.UsbDeviceCount, _model.BluetoothDeviceCount), DialogUi.MutedTextBrush));
         }
         AddSummary(panel, "Vault.Protection.Triggers", _model.IsTriggerSettingsAvailable, _model.UsableTriggerNames);
-        return CreateCard(panel, new Thickness(20));
+        return DialogUi.CreateFlatCard(panel, new Thickness(20));
     }
 
     private Border CreatePolicyCard()
@@ -159,7 +158,7 @@ internal sealed class StatusPage : UserControl
             ? string.Format(_text("Status.Policy.GlobalCountdown.Enabled"), _model.GlobalProtectionCountdownSeconds)
             : _text("Status.Policy.GlobalCountdown.Disabled");
         AddLabelledLine(panel, "Vault.Protection.Countdown", countdown);
-        return CreateCard(panel, new Thickness(20));
+        return DialogUi.CreateFlatCard(panel, new Thickness(20));
     }
 
     private void AddSummary(Panel panel, string labelKey, bool isAvailable, IReadOnlyList<string> names)
@@ -223,19 +222,6 @@ internal sealed class StatusPage : UserControl
             FontSize = fontSize,
             Foreground = foreground,
             TextWrapping = TextWrapping.Wrap
-        };
-    }
-
-    private static Border CreateCard(UIElement child, Thickness padding)
-    {
-        return new Border
-        {
-            Padding = padding,
-            CornerRadius = new CornerRadius(12),
-            Background = Brushes.White,
-            BorderBrush = CardBorderBrush,
-            BorderThickness = new Thickness(1),
-            Child = child
         };
     }
 

@@ -293,9 +293,9 @@ internal static partial class SwdMessageDialog
 
         foreach (var button in FindChildren<Button>(root))
         {
-            if (button.Content is string content && Sanitize(content) != content)
+            if (button.Content is string content && Sanitize(content) is var text && text != content)
             {
-                button.Content = Sanitize(content);
+                button.Content = text;
             }
         }
     }

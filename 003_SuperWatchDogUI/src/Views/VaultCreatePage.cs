@@ -10,8 +10,6 @@ namespace SuperWatchDog.UI.Views;
 /// </summary>
 internal sealed class VaultCreatePage : UserControl
 {
-    private static readonly Brush CardBorderBrush = new SolidColorBrush(Color.FromRgb(215, 230, 223));
-
     private readonly Func<string, string> _text;
     private readonly TextBox _nameBox = CreateTextBox("Swd.Vault.Create.Name");
     private readonly TextBox _pathBox = CreateTextBox("Swd.Vault.Create.Path");
@@ -164,7 +162,7 @@ internal sealed class VaultCreatePage : UserControl
     private StackPanel CreateForm()
     {
         var form = new StackPanel();
-        form.Children.Add(CreateTitleText(_text("Vault.CreatePage.Title")));
+        form.Children.Add(DialogUi.CreateDialogTitle(_text("Vault.CreatePage.Title")));
         var subtitle = CreateMutedText(_text("Vault.CreatePage.Subtitle"));
         subtitle.Margin = new Thickness(0, 4, 0, 4);
         form.Children.Add(subtitle);
@@ -213,7 +211,7 @@ internal sealed class VaultCreatePage : UserControl
     private StackPanel CreateProtectionPanel()
     {
         var panel = new StackPanel();
-        panel.Children.Add(CreateTitleText(_text("Vault.Protection.Title")));
+        panel.Children.Add(DialogUi.CreateDialogTitle(_text("Vault.Protection.Title")));
         AddStatusLine(panel, "Vault.Protection.Triggers", _triggerStatusText);
         AddStatusLine(panel, "Vault.Protection.Actions", _actionStatusText);
         AddStatusLine(panel, "Vault.Protection.Countdown", _countdownStatusText);
@@ -246,15 +244,7 @@ internal sealed class VaultCreatePage : UserControl
 
     private static Border CreateCard(UIElement child)
     {
-        return new Border
-        {
-            Padding = new Thickness(24, 20, 24, 22),
-            CornerRadius = new CornerRadius(12),
-            Background = Brushes.White,
-            BorderBrush = CardBorderBrush,
-            BorderThickness = new Thickness(1),
-            Child = child
-        };
+        return DialogUi.CreateFlatCard(child, new Thickness(24, 20, 24, 22));
     }
 
     private static Button CreateButton(string content, string styleKey, RoutedEventHandler click)
@@ -269,17 +259,6 @@ internal sealed class VaultCreatePage : UserControl
         };
         button.Click += click;
         return button;
-    }
-
-    private static TextBlock CreateTitleText(string text)
-    {
-        return new TextBlock
-        {
-            Text = text,
-            FontSize = 18,
-            FontWeight = FontWeights.SemiBold,
-            Foreground = DialogUi.TextBrush
-        };
     }
 
     private static TextBlock CreateMutedText(string text)
@@ -313,13 +292,7 @@ internal sealed class VaultCreatePage : UserControl
 
     private static PasswordBox CreatePasswordBox(string automationId)
     {
-        var passwordBox = new PasswordBox
-        {
-            FontSize = 13,
-            MinHeight = 34,
-            Padding = new Thickness(8, 4, 8, 4),
-            VerticalContentAlignment = VerticalAlignment.Center
-        };
+        var passwordBox = DialogUi.CreatePasswordBox();
         AutomationProperties.SetAutomationId(passwordBox, automationId);
         return passwordBox;
     }

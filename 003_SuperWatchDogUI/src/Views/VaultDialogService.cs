@@ -46,7 +46,7 @@ internal static class VaultDialogService
 
     public static bool TryPromptVaultPassword(Window owner, Func<string, string> text, Func<string, RoutedEventHandler?, Button> createButton, out string password)
     {
-        var passwordBox = CreatePasswordBox();
+        var passwordBox = DialogUi.CreatePasswordBox();
         var accepted = ShowPrompt(owner, text, createButton, text("Vault.Open"), text("Vault.Dialog.Password.Prompt"), (text("Vault.Dialog.Password"), passwordBox));
         password = accepted ? passwordBox.Password : string.Empty;
         return accepted;
@@ -67,9 +67,9 @@ internal static class VaultDialogService
     /// </summary>
     public static bool TryPromptChangePassword(Window owner, Func<string, string> text, Func<string, RoutedEventHandler?, Button> createButton, bool requireCurrentPassword, out VaultChangePasswordInput dialogInput)
     {
-        var currentBox = CreatePasswordBox();
-        var newBox = CreatePasswordBox();
-        var confirmBox = CreatePasswordBox();
+        var currentBox = DialogUi.CreatePasswordBox();
+        var newBox = DialogUi.CreatePasswordBox();
+        var confirmBox = DialogUi.CreatePasswordBox();
         var fields = new List<(string, Control)>();
         if (requireCurrentPassword)
         {
@@ -107,24 +107,10 @@ internal static class VaultDialogService
         DialogUi.ApplyWindowChrome(dialog);
 
         var panel = new StackPanel();
-        panel.Children.Add(new TextBlock
-        {
-            Text = title,
-            FontSize = 18,
-            FontWeight = FontWeights.SemiBold,
-            Foreground = DialogUi.TextBrush
-        });
+        panel.Children.Add(DialogUi.CreateDialogTitle(title));
         if (!string.IsNullOrWhiteSpace(message))
         {
-            panel.Children.Add(new TextBlock
-            {
-                Text = message,
-                FontSize = 13,
-                LineHeight = 20,
-                TextWrapping = TextWrapping.Wrap,
-                Foreground = DialogUi.MutedTextBrush,
-                Margin = new Thickness(0, 8, 0, 0)
-            });
+            panel.Children.Add(DialogUi.CreateBodyText(message, new Thickness(0, 8, 0, 0)));
         }
 
         foreach (var (label, input) in fields)
@@ -180,16 +166,5 @@ internal static class VaultDialogService
         var textBox = new TextBox { Text = value };
         DialogUi.StyleTextBox(textBox);
         return textBox;
-    }
-
-    private static PasswordBox CreatePasswordBox()
-    {
-        return new PasswordBox
-        {
-            FontSize = 13,
-            MinHeight = 34,
-            Padding = new Thickness(8, 4, 8, 4),
-            VerticalContentAlignment = VerticalAlignment.Center
-        };
     }
 }

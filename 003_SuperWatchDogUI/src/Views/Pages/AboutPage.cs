@@ -1,21 +1,13 @@
 using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Media.Effects;
 using SuperWatchDog.UI.Services;
 
 namespace SuperWatchDog.UI.Views.Pages;
 
 /// <summary>
-/// Product, version and edition, and the manual update check. Colours and fonts follow
-/// SettingsPage.
+/// Product, version and edition, and the manual update check, on the shared page card.
 /// </summary>
 internal sealed class AboutPage : UserControl
 {
-    private static readonly Color TextPrimaryColor = Color.FromRgb(20, 41, 35);
-    private static readonly Color TextSecondaryColor = Color.FromRgb(81, 104, 98);
-    private static readonly Color CardBorderColor = Color.FromRgb(215, 230, 223);
-    private static readonly Color ShadowColor = Color.FromRgb(16, 34, 28);
-
     private readonly I18nService _i18n;
     private readonly UpdateCoordinator _updateCoordinator;
 
@@ -31,43 +23,29 @@ internal sealed class AboutPage : UserControl
             Text = Text("App.Title"),
             FontSize = 22,
             FontWeight = FontWeights.SemiBold,
-            Foreground = new SolidColorBrush(TextPrimaryColor),
+            Foreground = DialogUi.TextBrush,
             Margin = new Thickness(0, 0, 0, 10)
         });
         stack.Children.Add(CreateField(Text("About.Version"), UpdateCheckService.CurrentAppVersion()));
         stack.Children.Add(CreateField(Text("About.Edition"), editionText));
 
-        var checkButton = new Button
-        {
-            Content = Text("About.CheckUpdate"),
-            MinWidth = 136,
-            Height = 32,
-            Margin = new Thickness(0, 14, 0, 0),
-            Padding = new Thickness(12, 0, 12, 0),
-            HorizontalAlignment = HorizontalAlignment.Left,
-            Style = (Style)Application.Current.FindResource("SwdButtonAccentOutlineStyle"),
-            FontWeight = FontWeights.SemiBold
-        };
+        var checkButton = DialogUi.CreateButton(Text("About.CheckUpdate"), "SwdButtonAccentOutlineStyle");
+        checkButton.MinWidth = 136;
+        checkButton.Margin = new Thickness(0, 14, 0, 0);
+        checkButton.HorizontalAlignment = HorizontalAlignment.Left;
         checkButton.Click += CheckButton_OnClick;
         stack.Children.Add(checkButton);
 
-        Content = new Border
-        {
-            Padding = new Thickness(24, 20, 24, 20),
-            CornerRadius = new CornerRadius(12),
-            Background = Brushes.White,
-            BorderBrush = new SolidColorBrush(CardBorderColor),
-            BorderThickness = new Thickness(1),
-            Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 1, Direction = 270, Color = ShadowColor, Opacity = 0.055 },
-            Child = stack
-        };
+        var card = DialogUi.CreateCard(stack);
+        card.Padding = new Thickness(24, 20, 24, 20);
+        Content = card;
     }
 
     private static UIElement CreateField(string label, string value)
     {
         var line = new TextBlock { FontSize = 13, Margin = new Thickness(0, 4, 0, 0) };
-        line.Inlines.Add(new System.Windows.Documents.Run(label + "：") { Foreground = new SolidColorBrush(TextSecondaryColor) });
-        line.Inlines.Add(new System.Windows.Documents.Run(value) { Foreground = new SolidColorBrush(TextPrimaryColor), FontWeight = FontWeights.SemiBold });
+        line.Inlines.Add(new System.Windows.Documents.Run(label + "：") { Foreground = DialogUi.MutedTextBrush });
+        line.Inlines.Add(new System.Windows.Documents.Run(value) { Foreground = DialogUi.TextBrush, FontWeight = FontWeights.SemiBold });
         return line;
     }
 

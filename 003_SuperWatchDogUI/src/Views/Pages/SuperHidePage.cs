@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using System.Windows.Media;
 using Microsoft.Win32;
 using SuperWatchDog.Licensing;
 using SuperWatchDog.Shared.Ipc;

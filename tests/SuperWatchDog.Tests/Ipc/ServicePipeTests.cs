@@ -9,30 +9,12 @@ namespace SuperWatchDog.Tests.Ipc;
 /// names. The UI's own log goes to a temporary data root.
 /// </summary>
 [Collection(EnvironmentCollection.Name)]
-public sealed class ServicePipeTests : IAsyncLifetime
+public sealed class ServicePipeTests : StandInTestBase
 {
-    private readonly string _dataRoot = Directory.CreateTempSubdirectory("swd-ipc-").FullName;
-    private readonly NamedPipeIpcClient _client = new();
-    private ServiceStandIn _standIn = new();
-
-    public Task InitializeAsync()
-    {
-        Environment.SetEnvironmentVariable("SWD_UI_DATA_ROOT", _dataRoot);
-        _standIn.Start();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _standIn.DisposeAsync();
-        Environment.SetEnvironmentVariable("SWD_UI_DATA_ROOT", null);
-        Directory.Delete(_dataRoot, true);
-    }
-
     [Fact]
     public async Task BootstrapperFindsTheRunningServiceWithoutStartingIt()
     {
-        var result = await new ServiceBootstrapper(_client).EnsureStartedAsync();
+        var result = await new ServiceBootstrapper(Client).EnsureStartedAsync();
 
         Assert.True(result.Success);
         Assert.Equal("Service.Start.Succeeded", result.MessageKey);
@@ -45,18 +27,18 @@ public sealed class ServicePipeTests : IAsyncLifetime
         using var notifyServer = new PendingProtectionNotifyServer();
         notifyServer.PendingProtectionChanged += (_, notification) => notified.TrySetResult(notification);
         notifyServer.Start();
-        var coordinator = new PendingProtectionEventCoordinator(_client);
-        await _client.SendAsync(new IpcRequest
+        var coordinator = new PendingProtectionEventCoordinator(Client);
+        await Client.SendAsync(new IpcRequest
         {
             Command = "UpdateProtectionActions",
             Payload = new() { ["actions.lockVault"] = "true", ["execution.countdownSeconds"] = "5" }
         });
 
-        var queued = await _client.SendAsync(new IpcRequest { Command = "QueueManualProtectionTrigger" });
+        var queued = await Client.SendAsync(new IpcRequest { Command = "QueueManualProtectionTrigger" });
         var notification = await notified.Task.WaitAsync(TimeSpan.FromSeconds(10));
         var claimed = await coordinator.ReconcileAsync(string.Empty);
         var existing = await coordinator.ReconcileAsync(notification.TriggerEventId);
-        var cancel = await _client.SendAsync(new IpcRequest
+        var cancel = await Client.SendAsync(new IpcRequest
         {
             Command = "CancelPendingTriggerEvent",
             Payload = new() { ["triggerEventId"] = notification.TriggerEventId }
@@ -75,20 +57,9 @@ public sealed class ServicePipeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task JobAwaiterReturnsTheFinishedJobsResult()
-    {
-        var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(_client, CreateVaultRequest());
-
-        Assert.True(response.Success);
-        Assert.Equal("Completed", response.Payload["jobState"]);
-        Assert.StartsWith("vault-", response.Payload["vaultId"]);
-        Assert.False(string.IsNullOrWhiteSpace(response.SensitivePayload["recoveryPassword"]));
-    }
-
-    [Fact]
     public async Task JobAwaiterFailsWhenTheTimeoutPasses()
     {
-        var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(_client, CreateVaultRequest(), timeout: TimeSpan.Zero);
+        var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(Client, CreateVaultRequest(), timeout: TimeSpan.Zero);
 
         Assert.False(response.Success);
         Assert.Equal("SWD_JOB_TIMEOUT", response.Code);
@@ -97,16 +68,16 @@ public sealed class ServicePipeTests : IAsyncLifetime
     [Fact]
     public async Task JobAwaiterFailsWhenTheServiceNoLongerKnowsTheJob()
     {
-        var waiting = IpcJobAwaiter.SendAndAwaitCompletionAsync(_client, CreateVaultRequest());
-        while (!(await _client.SendAsync(new IpcRequest { Command = "QueryLogs" })).Payload["logsJson"].Contains("command=CreateVault"))
+        var waiting = IpcJobAwaiter.SendAndAwaitCompletionAsync(Client, CreateVaultRequest());
+        while (!(await Client.SendAsync(new IpcRequest { Command = "QueryLogs" })).Payload["logsJson"].Contains("command=CreateVault"))
         {
             await Task.Delay(20);
         }
 
         // A restarted service has lost the job the awaiter polls for.
-        await _standIn.DisposeAsync();
-        _standIn = new ServiceStandIn();
-        _standIn.Start();
+        await StandIn.DisposeAsync();
+        StandIn = new ServiceStandIn();
+        StandIn.Start();
 
         var response = await waiting;
 

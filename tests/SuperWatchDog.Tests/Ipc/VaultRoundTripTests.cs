@@ -1,5 +1,4 @@
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.Stubs;
 using SuperWatchDog.UI.Services;
 using SuperWatchDog.UI.Views;
 
@@ -10,25 +9,14 @@ namespace SuperWatchDog.Tests.Ipc;
 /// and list parser, against the service stand-in.
 /// </summary>
 [Collection(EnvironmentCollection.Name)]
-public sealed class VaultRoundTripTests : IAsyncLifetime
+public sealed class VaultRoundTripTests : StandInTestBase
 {
-    private readonly NamedPipeIpcClient _client = new();
-    private readonly ServiceStandIn _standIn = new();
-
-    public Task InitializeAsync()
-    {
-        _standIn.Start();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync() => await _standIn.DisposeAsync();
-
     [Fact]
     public async Task CreateConfirmOpenLockAndRemoveAVault()
     {
         var created = await SendVaultCommandAsync("CreateVault", string.Empty, "correct horse");
         var vaultId = created.Payload["vaultId"];
-        var confirmed = await IpcJobAwaiter.SendAndAwaitCompletionAsync(_client, new IpcRequest
+        var confirmed = await IpcJobAwaiter.SendAndAwaitCompletionAsync(Client, new IpcRequest
         {
             Command = "ConfirmRecoveryKeySaved",
             Payload = new() { ["vaultId"] = vaultId }
@@ -39,13 +27,15 @@ public sealed class VaultRoundTripTests : IAsyncLifetime
         var openedVault = await VaultAsync(vaultId);
         var locked = await SendVaultCommandAsync("LockVault", vaultId, string.Empty);
         var lockedVault = await VaultAsync(vaultId);
-        var removed = await _client.SendAsync(new IpcRequest
+        var removed = await Client.SendAsync(new IpcRequest
         {
             Command = "RemoveVaultProfile",
             Payload = VaultPayloadBuilder.BuildRemovePayload(lockedVault!)
         });
 
         Assert.True(created.Success);
+        Assert.Equal("Completed", created.Payload["jobState"]);
+        Assert.StartsWith("vault-", vaultId);
         Assert.False(string.IsNullOrWhiteSpace(created.SensitivePayload["recoveryPassword"]));
         Assert.True(confirmed.Success);
         Assert.Equal("NotOpened", closed!.Status);
@@ -61,7 +51,7 @@ public sealed class VaultRoundTripTests : IAsyncLifetime
     }
 
     private Task<IpcResponse> SendVaultCommandAsync(string command, string vaultId, string password) =>
-        IpcJobAwaiter.SendAndAwaitCompletionAsync(_client, new IpcRequest
+        IpcJobAwaiter.SendAndAwaitCompletionAsync(Client, new IpcRequest
         {
             Command = command,
             Payload = VaultPayloadBuilder.BuildCommandPayload("Work", Path.Combine(Path.GetTempPath(), "Work"), "2", "S", vaultId, password, "Vault", "vault.dogvault")
@@ -69,7 +59,7 @@ public sealed class VaultRoundTripTests : IAsyncLifetime
 
     private async Task<VaultItem?> VaultAsync(string vaultId)
     {
-        var status = await _client.SendAsync(new IpcRequest { Command = "QueryStatus" });
+        var status = await Client.SendAsync(new IpcRequest { Command = "QueryStatus" });
         return VaultListParser.Parse(status.Payload["vaultListJson"]).SingleOrDefault(item => item.Id == vaultId);
     }
 }

@@ -1,5 +1,5 @@
 using SuperWatchDog.Shared.Ipc;
-using SuperWatchDog.Stubs;
+using SuperWatchDog.Tests.Ipc;
 using SuperWatchDog.UI.Services;
 
 namespace SuperWatchDog.Tests.Services;
@@ -9,26 +9,8 @@ namespace SuperWatchDog.Tests.Services;
 /// names; only the window platform behind SuperHide is a fake.
 /// </summary>
 [Collection(EnvironmentCollection.Name)]
-public sealed class ProtectionRunTests : IAsyncLifetime
+public sealed class ProtectionRunTests : StandInTestBase
 {
-    private readonly string _dataRoot = Directory.CreateTempSubdirectory("swd-protection-").FullName;
-    private readonly NamedPipeIpcClient _client = new();
-    private readonly ServiceStandIn _standIn = new();
-
-    public Task InitializeAsync()
-    {
-        Environment.SetEnvironmentVariable("SWD_UI_DATA_ROOT", _dataRoot);
-        _standIn.Start();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _standIn.DisposeAsync();
-        Environment.SetEnvironmentVariable("SWD_UI_DATA_ROOT", null);
-        Directory.Delete(_dataRoot, true);
-    }
-
     [Fact]
     public async Task ReplyRequestsReachSuperHideAndTheLogAndThePowerActionRunsAlone()
     {
@@ -44,14 +26,14 @@ public sealed class ProtectionRunTests : IAsyncLifetime
         var operationLog = new List<string>();
         var i18n = new I18nService("en-US");
         var protection = new ProtectionCommandService(
-            _client,
-            new SuperHideWindowService(_client, i18n, platform),
+            Client,
+            new SuperHideWindowService(Client, i18n, platform),
             i18n.GetString,
             (category, detail) => operationLog.Add($"{category}: {detail}"));
         var completed = false;
         protection.ProtectionCompleted += () => completed = true;
 
-        var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(_client, new IpcRequest
+        var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(Client, new IpcRequest
         {
             Command = "ExecuteProtection",
             Payload = new() { ["triggerSource"] = "usb", ["deferPowerAction"] = "true" }
@@ -77,7 +59,7 @@ public sealed class ProtectionRunTests : IAsyncLifetime
 
     private async Task<IpcResponse> Send(string command, Dictionary<string, string> payload)
     {
-        var response = await _client.SendAsync(new IpcRequest { Command = command, Payload = payload });
+        var response = await Client.SendAsync(new IpcRequest { Command = command, Payload = payload });
         Assert.True(response.Success, command);
         return response;
     }

@@ -8,7 +8,7 @@ public static class CrashReportPackage
 {
     private const int MaximumLogBytesPerFile = 256 * 1024;
     private static readonly Regex SensitiveAssignment = new(
-        @"(?i)\b(password(Value)?|recovery(Key|Password)?|keyProtector(Id|Type)?|licenseJson|payload|vaultPath|symbolicLink)\b\s*[:=]\s*(""[^""]*""|[^,;\r\n]+)",
+        @"(?i)\b(password(Value)?|recovery(Key|Password)?|keyProtector(Id|Type)?|licenseJson|payload|vaultPath|symbolicLink)\b""?\s*[:=]\s*(""(\\.|[^""\\])*""|[^,;\r\n]+)",
         RegexOptions.Compiled);
     private static readonly Regex VaultPath = new(@"(?i)([A-Z]:\\|\\\\)[^\r\n,;]*?\.dogvault", RegexOptions.Compiled);
     private static readonly Regex WindowsPath = new(@"(?i)([A-Z]:\\Users\\)[^\\\r\n]+", RegexOptions.Compiled);

@@ -402,14 +402,26 @@ public static class CrashReportStore
         var roots = new[] { LocalDumpDirectory(), UserWerDumpDirectory(), MachineServiceDumpDirectory() };
         var candidates = roots
             .Where(Directory.Exists)
-            .SelectMany(path => Directory.GetFiles(path, "*.dmp"))
+            .SelectMany(path =>
+            {
+                // An unreadable folder, such as the machine service folder for a standard user,
+                // is passed over as the import does, so the other folders are still searched.
+                try
+                {
+                    return Directory.GetFiles(path, "*.dmp");
+                }
+                catch (Exception exception) when (exception is UnauthorizedAccessException or IOException)
+                {
+                    return Array.Empty<string>();
+                }
+            })
             .Where(path => File.GetCreationTimeUtc(path) >= since.UtcDateTime);
 
-        // Only the last dot-separated part is matched, e.g. "SuperWatchDog.UI" gives "UI", so any
-        // dump whose name contains that text counts.
+        // Only the last dot-separated part is taken, e.g. "SuperWatchDog.UI" and "UI" both give
+        // "UI", and only a dump named after that executable, as the import reads them, counts.
         var fileToken = component.Split('.').LastOrDefault() ?? component;
         return candidates
-            .Where(path => Path.GetFileName(path).Contains(fileToken, StringComparison.OrdinalIgnoreCase))
+            .Where(path => Path.GetFileName(path).StartsWith($"SuperWatchDog.{fileToken}.exe.", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(File.GetCreationTimeUtc)
             .FirstOrDefault();
     }

@@ -140,9 +140,9 @@ public static class CrashReportSubmission
         try
         {
             using JsonDocument document = JsonDocument.Parse(responseText);
-            // A non-object root makes TryGetProperty throw InvalidOperationException, which the
-            // JsonException handler does not catch.
-            if (!document.RootElement.TryGetProperty("reportId", out JsonElement element)
+            // A non-object root is checked first, since TryGetProperty would throw for it.
+            if (document.RootElement.ValueKind != JsonValueKind.Object
+                || !document.RootElement.TryGetProperty("reportId", out JsonElement element)
                 || element.ValueKind != JsonValueKind.String)
             {
                 return false;

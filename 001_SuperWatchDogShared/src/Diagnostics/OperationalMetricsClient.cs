@@ -104,6 +104,11 @@ public static class OperationalMetricsClient
                 HttpsEndpointFailover.ReportFailure(endpoint);
                 // Keep startup unobstructed when telemetry is temporarily unreachable.
             }
+            catch (OperationCanceledException)
+            {
+                // The caller cancelled, e.g. at shutdown: no endpoint failed, so none is set aside.
+                return;
+            }
             catch
             {
                 HttpsEndpointFailover.ReportFailure(endpoint);

@@ -54,7 +54,8 @@ public sealed class CrashReportTests : IDisposable
     {
         var record = Crash();
         var logs = Directory.CreateDirectory(Path.Combine(_root, "logs", "local")).FullName;
-        File.WriteAllText(Path.Combine(logs, "ui.jsonl"), "password=hunter2; opened C:\\Users\\alice\\secret.dogvault");
+        File.WriteAllText(Path.Combine(logs, "ui.jsonl"), "password=hunter2; opened C:\\Users\\alice\\secret.dogvault\n" +
+            """{"recoveryKey":"111111-222222","licenseJson":"{\"owner\":\"alice-licence\"}"}""");
 
         var zipPath = CrashReportPackage.Create(record, includeDump: false);
 
@@ -68,6 +69,31 @@ public sealed class CrashReportTests : IDisposable
         var text = log.ReadToEnd();
         Assert.DoesNotContain("hunter2", text);
         Assert.DoesNotContain("secret.dogvault", text);
+        Assert.DoesNotContain("111111-222222", text);
+        Assert.DoesNotContain("alice-licence", text);
         Assert.Contains("password=<redacted>", text);
+    }
+
+    [Fact]
+    public async Task DumpWaitAttachesOnlyThisProgramsDump()
+    {
+        var record = Crash();
+        var wer = Directory.CreateDirectory(Path.Combine(_root, "wer")).FullName;
+        var own = Path.Combine(wer, "SuperWatchDog.UI.exe.100.dmp");
+        File.WriteAllText(own, "dump");
+        Thread.Sleep(50);
+        File.WriteAllText(Path.Combine(wer, "GUIHelper.exe.200.dmp"), "newer dump of another program");
+
+        await CrashReportStore.WaitForDumpAsync(record, 0, CancellationToken.None);
+
+        Assert.Equal(own, record.DumpPath);
+    }
+
+    [Theory]
+    [InlineData("""{"reportId":"SWD-S-ABCDEFGH"}""", true)]
+    [InlineData("""["SWD-S-ABCDEFGH"]""", false)]
+    public void ServerReplyCountsOnlyAsAnObjectWithAValidReportId(string reply, bool accepted)
+    {
+        Assert.Equal(accepted, CrashReportSubmission.TryReadServerReportId(reply, out _));
     }
 }

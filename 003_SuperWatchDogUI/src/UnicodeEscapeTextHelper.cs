@@ -10,7 +10,7 @@ namespace SuperWatchDog.UI;
 public static class UnicodeEscapeTextHelper
 {
     private static readonly Regex UnicodeEscapeRegex = new(
-        @"\\?u([0-9a-fA-F]{4})",
+        @"\\u([0-9a-fA-F]{4})",
         RegexOptions.Compiled
     );
 

@@ -22,6 +22,8 @@ internal sealed class DeviceEnumerationService
         "unknown device"
     ];
 
+    private static readonly Guid ComputerContainerId = new("00000000-0000-0000-ffff-ffffffffffff");
+
     private readonly IPnpDeviceEnumerator _pnpDeviceEnumerator;
 
     public DeviceEnumerationService()
@@ -170,15 +172,17 @@ internal sealed class DeviceEnumerationService
         string onlineStatus,
         string offlineStatus)
     {
-        var currentUsbDevices = EnumerateRegistryDeviceIds(
-                @"SYSTEM\CurrentControlSet\Enum\USB",
-                "USB")
-            .Select(item => item.Id)
+        // Only present devices count: the registry's Enum keys also keep devices that were
+        // unplugged, and Low Energy devices are listed under BTHLEDEVICE, as in the lists above.
+        var presentIds = _pnpDeviceEnumerator.EnumeratePresentDevices()
+            .Select(record => record.InstanceId)
+            .ToList();
+        var currentUsbDevices = presentIds
+            .Where(id => id.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var currentBluetoothDevices = EnumerateRegistryDeviceIds(
-                @"SYSTEM\CurrentControlSet\Enum\BTHENUM",
-                "BTHENUM")
-            .Select(item => item.Id)
+        var currentBluetoothDevices = presentIds
+            .Where(id => id.StartsWith(@"BTHENUM\", StringComparison.OrdinalIgnoreCase)
+                || id.StartsWith(@"BTHLEDEVICE\", StringComparison.OrdinalIgnoreCase))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var currentBluetoothKeys = currentBluetoothDevices
             .Select(CanonicalBluetoothAddressKey)
@@ -349,10 +353,12 @@ internal sealed class DeviceEnumerationService
 
     private static string UsbPhysicalDeviceKey(PnpDeviceRecord record)
     {
-        // An empty container GUID counts as missing. Without this, every device lacking a
-        // container would collapse into one group.
+        // An empty container GUID counts as missing, and so does the computer's own container,
+        // which Windows gives every built-in device. Without this, every device lacking a
+        // container, or every built-in one, would collapse into one group.
         return record.ContainerId is { } containerId
                 && containerId != Guid.Empty
+                && containerId != ComputerContainerId
             ? $"container:{containerId:D}"
             : "instance:" + record.InstanceId;
     }

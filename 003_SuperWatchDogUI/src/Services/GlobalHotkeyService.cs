@@ -176,8 +176,9 @@ public sealed class GlobalHotkeyService : IDisposable
                 continue;
             }
 
-            // Any non-modifier part is taken as the key. If several appear, the last one wins.
-            if (!Enum.TryParse(part, true, out key))
+            // Any non-modifier part is taken as the key. If several appear, the last one wins. A
+            // digit names its key (D1 for 1), since the enum would read it as a numeric value.
+            if (!Enum.TryParse(part.All(char.IsAsciiDigit) ? "D" + part : part, true, out key))
             {
                 return false;
             }

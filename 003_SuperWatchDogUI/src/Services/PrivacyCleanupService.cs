@@ -313,7 +313,7 @@ internal sealed class WindowsPrivacyCleaner : IWindowsPrivacyCleaner
     }
 
     [ComImport]
-    [Guid("12337D35-94C6-48A0-BC5C-DFB7A9C5BF1F")]
+    [Guid("12337D35-94C6-48A0-BCE7-6A9C69D4D600")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IApplicationDestinations
     {

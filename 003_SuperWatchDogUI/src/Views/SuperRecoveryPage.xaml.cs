@@ -16,10 +16,10 @@ public partial class SuperRecoveryPage : UserControl
     private readonly SuperRecoveryDistributionService m_distribution = new();
     private readonly Func<string, string> m_text;
     /// <summary>
-    /// Cancelled on Unload and never recreated, so once the page unloads every later await through
-    /// it ends at once.
+    /// Cancelled on Unload, so every await through it ends at once, and made anew when the page
+    /// loads again.
     /// </summary>
-    private readonly CancellationTokenSource m_lifetime = new();
+    private CancellationTokenSource m_lifetime = new();
     private bool m_updateAvailable;
     /// <summary>
     /// True from the start of a download until its finally block; while set, the action button
@@ -64,6 +64,11 @@ public partial class SuperRecoveryPage : UserControl
     /// </summary>
     private async void SuperRecoveryPage_Loaded(object sender, RoutedEventArgs e)
     {
+        if (m_lifetime.IsCancellationRequested)
+        {
+            m_lifetime = new CancellationTokenSource();
+        }
+
         m_ownerWindow = Window.GetWindow(this);
         if (m_ownerWindow is not null)
         {
@@ -105,8 +110,8 @@ public partial class SuperRecoveryPage : UserControl
     }
 
     /// <summary>
-    /// The page cannot reload its lifetime token, so a page shown again after Unload keeps a
-    /// cancelled token.
+    /// Loaded makes a fresh lifetime token, so a page shown again after Unload can check and
+    /// download once more.
     /// </summary>
     private void SuperRecoveryPage_Unloaded(object sender, RoutedEventArgs e)
     {

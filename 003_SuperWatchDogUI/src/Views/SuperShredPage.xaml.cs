@@ -156,8 +156,9 @@ public partial class SuperShredPage : UserControl
             {
                 // Paths are made absolute and lose a trailing separator. That way the same folder
                 // dropped as "X\" and "X" is one entry and compares equal to the paths the plan
-                // returns. Paths that cannot be made absolute are skipped quietly.
-                fullPath = Path.GetFullPath(rawPath).TrimEnd(Path.DirectorySeparatorChar);
+                // returns; a drive root keeps its separator, as "C:" alone would mean the current
+                // folder. Paths that cannot be made absolute are skipped quietly.
+                fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rawPath));
             }
             catch
             {
@@ -234,7 +235,8 @@ public partial class SuperShredPage : UserControl
                     Text("SuperShred.Stop.Message"), Text("SuperShred.Stop.Title"),
                     MessageBoxButton.YesNo, MessageBoxImage.Warning,
                     Text("SuperShred.Stop.Primary"), Text("SuperShred.Stop.Secondary"));
-                if (confirmStop != MessageBoxResult.Yes) return;
+                // The run may have ended while the dialog was open; then there is nothing to stop.
+                if (confirmStop != MessageBoxResult.Yes || !IsRunning) return;
             }
 
             // The button is disabled right after cancelling so a second click cannot cancel twice.

@@ -138,11 +138,12 @@ internal static partial class SwdMessageDialog
                 buttonRow
             }
         }, new Thickness(24, 22, 24, 20));
-        // This walks the visual tree right after the content is set, before the window is shown;
-        // any element not reachable as a visual child at that point keeps its text.
+        // This walks the content's visual tree right after it is set, before the window is shown:
+        // the window itself has no visual children until its template is applied. Any element
+        // not reachable as a visual child of the content keeps its text.
         if (_isEnglishProvider?.Invoke() == true)
         {
-            ApplyEnglishFallback(dialog);
+            ApplyEnglishFallback((DependencyObject)dialog.Content);
         }
         return dialog;
     }

@@ -1007,9 +1007,9 @@ public partial class VaultFilledPage : UserControl
             return;
         }
 
-        // Apps key or Shift+F10 are the standard keyboard ways to open a context menu. The menu is
-        // placed below the card since there is no mouse point.
-        if (e.Key != Key.Apps && !(e.Key == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift))
+        // Apps key or Shift+F10 are the standard keyboard ways to open a context menu; F10 arrives
+        // as a system key. The menu is placed below the card since there is no mouse point.
+        if (e.Key != Key.Apps && !((e.Key == Key.System ? e.SystemKey : e.Key) == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift))
         {
             return;
         }

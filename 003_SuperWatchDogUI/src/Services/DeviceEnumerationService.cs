@@ -458,41 +458,6 @@ internal sealed class DeviceEnumerationService
                 | StringSplitOptions.TrimEntries);
     }
 
-    private static List<TrustedDeviceItem> EnumerateRegistryDeviceIds(
-        string registryPath,
-        string idPrefix)
-    {
-        var devices = new List<TrustedDeviceItem>();
-        // A missing key gives an empty list, which marks every device of that bus offline.
-        using var key = Registry.LocalMachine.OpenSubKey(registryPath);
-        if (key is null)
-        {
-            return devices;
-        }
-
-        foreach (var categoryName in key.GetSubKeyNames())
-        {
-            using var category = key.OpenSubKey(categoryName);
-            if (category is null)
-            {
-                continue;
-            }
-
-            foreach (var instanceName in category.GetSubKeyNames())
-            {
-                // Ids are built as prefix\hardware-id\instance to match PnP instance ids. Only Id
-                // is meant for comparison; the other fields are placeholders.
-                devices.Add(new TrustedDeviceItem(
-                    string.Empty,
-                    $"{idPrefix}\\{categoryName}\\{instanceName}",
-                    string.Empty,
-                    "Other"));
-            }
-        }
-
-        return devices;
-    }
-
     private static Dictionary<string, string>
         EnumeratePairedBluetoothNames()
     {

@@ -97,13 +97,13 @@ public static class CrashReportPackage
     {
         var destination = Path.Combine(staging, "logs");
         Directory.CreateDirectory(destination);
-        var override_ = Environment.GetEnvironmentVariable("SWD_CRASH_LOG_ROOT");
-        var localLogs = string.IsNullOrWhiteSpace(override_)
+        var configuredRoot = Environment.GetEnvironmentVariable("SWD_CRASH_LOG_ROOT");
+        var localLogs = string.IsNullOrWhiteSpace(configuredRoot)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SuperWatchDog", "logs")
-            : Path.Combine(override_, "local");
-        var machineLogs = string.IsNullOrWhiteSpace(override_)
+            : Path.Combine(configuredRoot, "local");
+        var machineLogs = string.IsNullOrWhiteSpace(configuredRoot)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SuperWatchDog", "logs")
-            : Path.Combine(override_, "machine");
+            : Path.Combine(configuredRoot, "machine");
         CopyLogTails(localLogs, destination, "ui");
         CopyLogTails(machineLogs, destination, "background");
     }

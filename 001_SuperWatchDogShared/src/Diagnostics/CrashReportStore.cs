@@ -166,7 +166,7 @@ public static class CrashReportStore
     /// <summary>Snooze keeps metadata and suppresses this report for 24 hours after the last prompt.</summary>
     public static void Snooze(CrashReportRecord record)
     {
-        record.State = "Snoozed";
+        record.State = CrashReportStates.Snoozed;
         record.LastPromptedAtUtc = DateTimeOffset.UtcNow;
         Save(record);
     }
@@ -187,7 +187,7 @@ public static class CrashReportStore
             TryDelete(record.DumpPath);
         }
 
-        record.State = "Deleted";
+        record.State = CrashReportStates.Deleted;
         record.CompletedAtUtc = DateTimeOffset.UtcNow;
         Save(record);
     }
@@ -353,12 +353,12 @@ public static class CrashReportStore
             return false;
         }
 
-        if (record.State == "Pending")
+        if (record.State == CrashReportStates.Pending)
         {
             return true;
         }
 
-        if (record.State == "Snoozed")
+        if (record.State == CrashReportStates.Snoozed)
         {
             // A snoozed record with no prompt time is shown at once; otherwise it returns 24 hours
             // or more after the last prompt.
@@ -475,5 +475,5 @@ public static class CrashReportStore
     }
 }
 
-/// <summary>CrashReportSubmissionResult describes the local-only confirmed report export result.</summary>
+/// <summary>CrashReportSubmissionResult describes the outcome of one crash-report upload.</summary>
 public sealed record CrashReportSubmissionResult(bool Submitted, string ReportId, string ExportPath, string ErrorCode);

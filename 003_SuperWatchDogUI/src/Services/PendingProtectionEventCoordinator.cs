@@ -51,7 +51,7 @@ internal sealed class PendingProtectionEventCoordinator
         try
         {
             var queryResponse = await _ipcClient.SendAsync(
-                new IpcRequest { Command = "QueryPendingTriggerEvent" },
+                new IpcRequest { Command = IpcCommands.QueryPendingTriggerEvent },
                 cancellationToken);
             if (!queryResponse.Success)
             {
@@ -87,7 +87,7 @@ internal sealed class PendingProtectionEventCoordinator
             var claimResponse = await _ipcClient.SendAsync(
                 new IpcRequest
                 {
-                    Command = "ClaimPendingTriggerEvent",
+                    Command = IpcCommands.ClaimPendingTriggerEvent,
                     Payload = new Dictionary<string, string> { ["triggerEventId"] = triggerEventId }
                 },
                 cancellationToken);

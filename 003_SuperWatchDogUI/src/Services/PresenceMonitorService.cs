@@ -88,7 +88,7 @@ public sealed class PresenceMonitorService : IDisposable
         _queryRunning = true;
         try
         {
-            var response = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryStatus" });
+            var response = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryStatus });
             if (!response.Success)
             {
                 Publish(PresenceMonitorSnapshot.Unavailable(Text, Text("Presence.Monitor.Detail.StatusUnavailable")));

@@ -46,7 +46,7 @@ internal sealed class ProtectionCommandService
         {
             var snapshotResponse = await _ipcClient.SendAsync(new IpcRequest
             {
-                Command = "QueryProtectionActions"
+                Command = IpcCommands.QueryProtectionActions
             });
             if (!snapshotResponse.Success ||
                 !HasCompleteProtectionActionSnapshot(snapshotResponse.Payload))
@@ -131,7 +131,7 @@ internal sealed class ProtectionCommandService
 
         return IpcJobAwaiter.SendAndAwaitCompletionAsync(_ipcClient, new IpcRequest
         {
-            Command = "ExecuteProtection",
+            Command = IpcCommands.ExecuteProtection,
             Payload = new Dictionary<string, string>(
                 StringComparer.OrdinalIgnoreCase)
             {
@@ -162,7 +162,7 @@ internal sealed class ProtectionCommandService
     {
         var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(_ipcClient, new IpcRequest
         {
-            Command = "ExecuteProtection",
+            Command = IpcCommands.ExecuteProtection,
             Payload = payload
         });
         await ApplyProtectionUiRequestsFromResponseAsync(response);

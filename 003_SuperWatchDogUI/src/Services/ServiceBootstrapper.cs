@@ -18,7 +18,7 @@ public sealed class ServiceBootstrapper
         await _ensureStartedGate.WaitAsync(cancellationToken);
         try
         {
-            var status = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryStatus" }, cancellationToken);
+            var status = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryStatus }, cancellationToken);
             if (status.Success)
             {
                 return ServiceBootstrapResult.Succeeded();
@@ -62,7 +62,7 @@ public sealed class ServiceBootstrapper
                 return ServiceBootstrapResult.Failed("Service.Start.Failed", exception.Message);
             }
 
-            var afterStart = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryStatus" }, cancellationToken);
+            var afterStart = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryStatus }, cancellationToken);
             if (!afterStart.Success)
             {
                 return ServiceBootstrapResult.Failed("Service.Start.Failed", afterStart.TechnicalDetail);

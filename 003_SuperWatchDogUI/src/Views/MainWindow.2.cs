@@ -58,7 +58,7 @@ public partial class MainWindow
         // other trigger settings.
         IpcResponse queryResponse = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "QueryTriggerSettings"
+            Command = IpcCommands.QueryTriggerSettings
         });
         if (!queryResponse.Success)
         {
@@ -110,7 +110,7 @@ public partial class MainWindow
 
         IpcResponse updateResponse = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "UpdateTriggerSettings",
+            Command = IpcCommands.UpdateTriggerSettings,
             Payload = payload
         });
         // On failure the local hotkey registration is rolled back to the previously stored hotkey

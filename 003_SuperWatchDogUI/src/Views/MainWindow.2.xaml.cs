@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         var payload = VaultPayloadBuilder.BuildAddExistingPayload(vaultPath, NextDefaultMountLetter());
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "AddExistingVault",
+            Command = IpcCommands.AddExistingVault,
             Payload = payload
         });
 
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
         var payload = VaultPayloadBuilder.BuildRemovePayload(selected);
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "RemoveVaultProfile",
+            Command = IpcCommands.RemoveVaultProfile,
             Payload = payload
         });
 
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
         var payload = VaultPayloadBuilder.BuildMountLetterPayload(selected, mountLetter, Text("Vault.DefaultName"));
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "RegisterVault",
+            Command = IpcCommands.RegisterVault,
             Payload = payload
         });
 
@@ -414,7 +414,7 @@ public partial class MainWindow : Window
         var payload = VaultPayloadBuilder.BuildRenamePayload(selected, vaultName);
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "RegisterVault",
+            Command = IpcCommands.RegisterVault,
             Payload = payload
         });
 
@@ -782,7 +782,7 @@ public partial class MainWindow : Window
 
                     var confirmResponse = await IpcJobAwaiter.SendAndAwaitCompletionAsync(
                         _ipcClient,
-                        new IpcRequest { Command = "ConfirmRecoveryKeySaved", Payload = confirmPayload });
+                        new IpcRequest { Command = IpcCommands.ConfirmRecoveryKeySaved, Payload = confirmPayload });
                     var confirmMessage = MessageFromResponse(confirmResponse);
                     _lastVaultMessage = confirmMessage;
                     AppendOperationLog(Text("Vault.Title"), confirmMessage);
@@ -946,7 +946,7 @@ public partial class MainWindow : Window
                 _ipcClient,
                 new IpcRequest
                 {
-                    Command = "OpenVaultWithRecoveryKey",
+                    Command = IpcCommands.OpenVaultWithRecoveryKey,
                     Payload = payload
                 });
             var message = MessageFromResponse(response);

@@ -303,7 +303,7 @@ public partial class MainWindow : Window
 
             var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(
                 _ipcClient,
-                new IpcRequest { Command = "ChangeVaultPassword", Payload = payload });
+                new IpcRequest { Command = IpcCommands.ChangeVaultPassword, Payload = payload });
             var message = MessageFromResponse(response);
             _lastVaultMessage = message;
             AppendOperationLog(Text("Vault.Title"), message);
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
 
                     var confirmResponse = await IpcJobAwaiter.SendAndAwaitCompletionAsync(
                         _ipcClient,
-                        new IpcRequest { Command = "ConfirmRecoveryKeySaved", Payload = confirmPayload });
+                        new IpcRequest { Command = IpcCommands.ConfirmRecoveryKeySaved, Payload = confirmPayload });
                     var confirmMessage = MessageFromResponse(confirmResponse);
                     _lastVaultMessage = confirmMessage;
                     AppendOperationLog(Text("Vault.Title"), confirmMessage);
@@ -555,7 +555,7 @@ public partial class MainWindow : Window
         // completion through IpcJobAwaiter.
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "AcknowledgeUnconfirmedVaultCreate",
+            Command = IpcCommands.AcknowledgeUnconfirmedVaultCreate,
             Payload = payload
         });
         var message = MessageFromResponse(response);
@@ -589,7 +589,7 @@ public partial class MainWindow : Window
 
         var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(
             _ipcClient,
-            new IpcRequest { Command = "ConfirmRecoveryKeySaved", Payload = payload });
+            new IpcRequest { Command = IpcCommands.ConfirmRecoveryKeySaved, Payload = payload });
         var message = MessageFromResponse(response);
         AppendOperationLog(Text("Vault.Title"), message);
         if (!response.Success)

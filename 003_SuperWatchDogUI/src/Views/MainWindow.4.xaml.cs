@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         {
             var response = await _ipcClient.SendAsync(new IpcRequest
             {
-                Command = "CancelPendingTriggerEvent",
+                Command = IpcCommands.CancelPendingTriggerEvent,
                 Payload = new Dictionary<string, string> { ["triggerEventId"] = triggerEventId }
             });
             // Cancellation counts as successful only when the service reports a parseable
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
                                   : "none";
             var response = await Services.IpcJobAwaiter.SendAndAwaitCompletionAsync(_ipcClient, new IpcRequest
             {
-                Command = "ExecuteProtection",
+                Command = IpcCommands.ExecuteProtection,
                 Payload = new Dictionary<string, string>
                 {
                     ["triggerEventId"] = triggerEventId,
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
             var previousVisionProtectionState = Value("visionProtectionState");
             try
             {
-                var response = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryStatus" });
+                var response = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryStatus });
                 // Without an explicit serviceHealth value, health is inferred from response
                 // success.
                 var health = response.Payload.TryGetValue("serviceHealth", out var healthValue)

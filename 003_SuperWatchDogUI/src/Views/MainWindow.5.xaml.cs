@@ -434,7 +434,7 @@ public partial class MainWindow
 
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "StopService",
+            Command = IpcCommands.StopService,
             Payload = new Dictionary<string, string>
             {
                 ["scmConsent"] = "true",
@@ -503,7 +503,7 @@ public partial class MainWindow
 
             var response = await IpcJobAwaiter.SendAndAwaitCompletionAsync(
                 _ipcClient,
-                new IpcRequest { Command = "EnsureVisionAgentRunning" });
+                new IpcRequest { Command = IpcCommands.EnsureVisionAgentRunning });
             SwdMessageDialog.Show(
                 this,
                 MessageFromResponse(response),
@@ -607,7 +607,7 @@ public partial class MainWindow
 
             var response = await _ipcClient.SendAsync(new IpcRequest
             {
-                Command = "StopService",
+                Command = IpcCommands.StopService,
                 Payload = new Dictionary<string, string>
                 {
                     ["scmConsent"] = "true",

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
 
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "ImportLicense",
+            Command = IpcCommands.ImportLicense,
             Payload = new Dictionary<string, string>
             {
                 ["licenseJson"] = licenseJson
@@ -361,8 +361,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        var triggersTask = _ipcClient.SendAsync(new IpcRequest { Command = "QueryTriggerSettings" });
-        var actionsTask = _ipcClient.SendAsync(new IpcRequest { Command = "QueryProtectionActions" });
+        var triggersTask = _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryTriggerSettings });
+        var actionsTask = _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryProtectionActions });
         // Both queries run at the same time, and .Result below is read only after both have
         // completed, so it does not block.
         await Task.WhenAll(triggersTask, actionsTask);
@@ -784,7 +784,7 @@ public partial class MainWindow : Window
 
     private async Task RefreshProtectionHotkeyAsync()
     {
-        var response = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryTriggerSettings" });
+        var response = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryTriggerSettings });
         // If trigger settings cannot be read, any existing hotkey is removed rather than kept.
         if (!response.Success)
         {

@@ -158,7 +158,7 @@ public partial class MainWindow
 
         // Load, modify and save the complete action set, so other actions keep their stored
         // values.
-        var load = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryProtectionActions" });
+        var load = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryProtectionActions });
         if (!load.Success)
         {
             NotifyTrayPolicyFailure("Policy.Title", load);
@@ -169,7 +169,7 @@ public partial class MainWindow
         {
             [payloadKey] = enabled ? "true" : "false"
         };
-        var save = await _ipcClient.SendAsync(new IpcRequest { Command = "UpdateProtectionActions", Payload = payload });
+        var save = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.UpdateProtectionActions, Payload = payload });
         if (!save.Success)
         {
             NotifyTrayPolicyFailure("Policy.Title", save);

@@ -23,7 +23,7 @@ public partial class MainWindow
 
         // The service owns the trigger queue; the UI only requests and never starts the countdown
         // itself.
-        var response = await _ipcClient.SendAsync(new IpcRequest { Command = "QueueManualProtectionTrigger" });
+        var response = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueueManualProtectionTrigger });
         if (!response.Success)
         {
             // On failure nothing is queued, so reconciling would find nothing new; the operation
@@ -62,7 +62,7 @@ public partial class MainWindow
 
         // The full current action set is reloaded first because UpdateProtectionActions takes a
         // complete payload; sending only the one key could reset the other actions.
-        var loadResponse = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryProtectionActions" });
+        var loadResponse = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryProtectionActions });
         if (!loadResponse.Success)
         {
             countdownWindow?.ClearDisableCountdownSelection();
@@ -81,7 +81,7 @@ public partial class MainWindow
         {
             ["execution.countdownEnabled"] = "false"
         };
-        var saveResponse = await _ipcClient.SendAsync(new IpcRequest { Command = "UpdateProtectionActions", Payload = payload });
+        var saveResponse = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.UpdateProtectionActions, Payload = payload });
         if (saveResponse.Success)
         {
             // Uses the payload the service echoes back, so the UI reflects what was actually

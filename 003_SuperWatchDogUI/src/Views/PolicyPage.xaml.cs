@@ -149,8 +149,8 @@ public partial class PolicyPage : UserControl, IUnsavedChangesPage
         {
             // Both queries run at once. A failed trigger query only blanks the summary, but a
             // failed action query keeps the editor disabled.
-            var actionsTask = _ipcClient.SendAsync(new IpcRequest { Command = "QueryProtectionActions" });
-            var triggersTask = _ipcClient.SendAsync(new IpcRequest { Command = "QueryTriggerSettings" });
+            var actionsTask = _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryProtectionActions });
+            var triggersTask = _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryTriggerSettings });
             await Task.WhenAll(actionsTask, triggersTask);
             var actionsResponse = actionsTask.Result;
             var triggersResponse = triggersTask.Result;
@@ -321,7 +321,7 @@ public partial class PolicyPage : UserControl, IUnsavedChangesPage
                 }
             }
 
-            var response = await _ipcClient.SendAsync(new IpcRequest { Command = "UpdateProtectionActions", Payload = payload });
+            var response = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.UpdateProtectionActions, Payload = payload });
             if (response.Success)
             {
                 // The server echo is reapplied with _isLoading set, so change checks do not
@@ -378,7 +378,7 @@ public partial class PolicyPage : UserControl, IUnsavedChangesPage
             return false;
         }
 
-        var triggerResponse = await _ipcClient.SendAsync(new IpcRequest { Command = "QueryTriggerSettings" });
+        var triggerResponse = await _ipcClient.SendAsync(new IpcRequest { Command = IpcCommands.QueryTriggerSettings });
         if (!triggerResponse.Success || UnifiedProtectionConfiguration.HasUsableTrigger(triggerResponse.Payload))
         {
             return false;

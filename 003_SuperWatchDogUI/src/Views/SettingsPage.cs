@@ -860,7 +860,7 @@ internal sealed class SettingsPage : UserControl
         }
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "ImportLicense",
+            Command = IpcCommands.ImportLicense,
             Payload = new Dictionary<string, string>
             {
                 ["licenseJson"] = licenseJson
@@ -921,7 +921,7 @@ internal sealed class SettingsPage : UserControl
 
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = "RemoveLicense"
+            Command = IpcCommands.RemoveLicense
         });
         // As with import, the payload is applied before the message is shown, and the page is
         // rebuilt so the card drops its Pro-only parts.

@@ -541,7 +541,7 @@ internal static class OperationLogDisplayFormatter
             return value;
         }
 
-        var key2 = value switch
+        var commandTextKey = value switch
         {
             "OpenVault" => "Logs.Command.OpenVault",
             "OpenVaultWithRecoveryKey" => "Logs.Command.OpenVaultWithRecoveryKey",
@@ -566,8 +566,8 @@ internal static class OperationLogDisplayFormatter
         };
         if (text != null)
         {
-            var localized = text(key2);
-            if (!string.Equals(localized, key2, StringComparison.Ordinal))
+            var localized = text(commandTextKey);
+            if (!string.Equals(localized, commandTextKey, StringComparison.Ordinal))
             {
                 return localized;
             }

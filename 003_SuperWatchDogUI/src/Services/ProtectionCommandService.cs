@@ -104,10 +104,9 @@ internal sealed class ProtectionCommandService
                 response = powerResponse;
             }
         }
-        var resultText = ProtectionResultText(response);
         _appendOperationLog(
             _text("Policy.Title"),
-            resultText);
+            ProtectionResultText(response));
     }
 
     /// <summary>

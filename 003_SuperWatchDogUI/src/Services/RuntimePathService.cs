@@ -39,10 +39,10 @@ internal static class RuntimePathService
 
     public static string E2EDirectory()
     {
-        var birthRoot = Environment.GetEnvironmentVariable("SWD_E2E_ROOT");
-        var directory = string.IsNullOrWhiteSpace(birthRoot)
+        var overrideRoot = Environment.GetEnvironmentVariable("SWD_E2E_ROOT");
+        var directory = string.IsNullOrWhiteSpace(overrideRoot)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SuperWatchDog", "E2E")
-            : birthRoot;
+            : overrideRoot;
         Directory.CreateDirectory(directory);
         return directory;
     }

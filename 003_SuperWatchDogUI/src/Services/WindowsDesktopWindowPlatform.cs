@@ -99,7 +99,7 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
         // The lambda captures the counter and set; EnumWindows calls it synchronously, so both are
         // complete when it returns. The result reports whether enumeration finished, not whether
         // any window matched.
-        var callbackRan = EnumWindows(
+        var enumerationSucceeded = EnumWindows(
             (windowHandle, _) =>
             {
                 enumeratedWindowCount += 1;
@@ -114,7 +114,7 @@ internal sealed class WindowsDesktopWindowPlatform : IDesktopWindowPlatform
             IntPtr.Zero);
 
         return new DesktopWindowSnapshot(
-            callbackRan,
+            enumerationSucceeded,
             enumeratedWindowCount,
             targets.ToArray());
     }

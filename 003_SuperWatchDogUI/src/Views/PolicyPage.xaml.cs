@@ -552,19 +552,19 @@ public partial class PolicyPage : UserControl, IUnsavedChangesPage
     private void UpdatePowerUi()
     {
         var selected = SelectedTag(PowerActionComboBox, "none");
-        var showChoices = selected is "restart" or "forceRestart";
-        var showShutdown = selected is "shutdown" or "forceShutdown";
+        var restartSelected = selected is "restart" or "forceRestart";
+        var shutdownSelected = selected is "shutdown" or "forceShutdown";
         var forceMode = selected is "forceRestart" or "forceShutdown";
         var forcePanel = this.FindNamed<StackPanel>("PowerForcePanel");
         if (forcePanel is not null)
         {
-            forcePanel.Visibility = showChoices || showShutdown ? Visibility.Visible : Visibility.Collapsed;
+            forcePanel.Visibility = restartSelected || shutdownSelected ? Visibility.Visible : Visibility.Collapsed;
         }
 
         var actionsGrid = this.FindNamed<Grid>("PowerPrimaryActionsGrid");
         if (actionsGrid is not null)
         {
-            var hasAdvancedChoice = showChoices || showShutdown;
+            var hasAdvancedChoice = restartSelected || shutdownSelected;
             // Without a choice, the primary grid spans all three rows and is centered. With a
             // choice, it takes row 0 only, so the force panel can show below it.
             Grid.SetRow(actionsGrid, 0);
@@ -574,7 +574,7 @@ public partial class PolicyPage : UserControl, IUnsavedChangesPage
 
         // With neither restart nor shutdown chosen, a leftover force tick would be meaningless, so
         // both the force box and the combo box are reset to none.
-        if (!showChoices && !showShutdown)
+        if (!restartSelected && !shutdownSelected)
         {
             _isUpdatingPowerUi = true;
             try

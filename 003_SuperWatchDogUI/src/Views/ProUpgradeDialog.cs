@@ -731,28 +731,28 @@ namespace SuperWatchDog.UI.Views {
         }
 
         private UIElement CreateBottomBar(bool isPro) {
-            Grid assembly = new Grid();
+            Grid barGrid = new Grid();
             // The star column holds the status text; the fixed columns hold buttons of 144, 204,
             // 174 and 80 with 10, 10 and 16 unit gaps, and the button widths passed below must
             // match these columns.
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(144) });
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(204) });
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(174) });
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
-            assembly.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(144) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(204) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(174) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
 
             UIElement status = CreateStatusBlock(isPro);
             Grid.SetColumn(status, 0);
-            assembly.Children.Add(status);
+            barGrid.Children.Add(status);
 
             Button copyButton = CreateButton(Text("ProUpgrade.CopyMachineCode"), "SwdButtonAccentOutlineStyle", 144);
             // Copying leaves the dialog open and does not change SelectedAction.
             copyButton.Click += (_, _) => CopyMachineCode();
             Grid.SetColumn(copyButton, 1);
-            assembly.Children.Add(copyButton);
+            barGrid.Children.Add(copyButton);
 
             Button purchaseButton = CreateButton(Text("ProUpgrade.Purchase.Button"), "SwdButtonPrimaryStyle", 204);
             // Purchase and Import both close with a true result; the caller tells them apart only
@@ -762,7 +762,7 @@ namespace SuperWatchDog.UI.Views {
                 CloseDialog(true);
             };
             Grid.SetColumn(purchaseButton, 3);
-            assembly.Children.Add(purchaseButton);
+            barGrid.Children.Add(purchaseButton);
 
             Button importButton = CreateButton(Text("ProUpgrade.Import.Button"), "SwdButtonSecondaryStyle", 174);
             importButton.Click += (_, _) => {
@@ -770,7 +770,7 @@ namespace SuperWatchDog.UI.Views {
                 CloseDialog(true);
             };
             Grid.SetColumn(importButton, 5);
-            assembly.Children.Add(importButton);
+            barGrid.Children.Add(importButton);
 
             Button closeButton = CreateButton(Text("ProUpgrade.Close"), "SwdButtonSecondaryStyle", 80);
             closeButton.Click += (_, _) => {
@@ -778,7 +778,7 @@ namespace SuperWatchDog.UI.Views {
                 CloseDialog(false);
             };
             Grid.SetColumn(closeButton, 7);
-            assembly.Children.Add(closeButton);
+            barGrid.Children.Add(closeButton);
 
             return new Border {
                 Height = 56,
@@ -787,7 +787,7 @@ namespace SuperWatchDog.UI.Views {
                 Background = BottomBarBackgroundBrush,
                 BorderBrush = CardBorderBrush,
                 BorderThickness = new Thickness(1),
-                Child = assembly
+                Child = barGrid
             };
         }
 

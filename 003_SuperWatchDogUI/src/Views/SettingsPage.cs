@@ -19,10 +19,6 @@ namespace SuperWatchDog.UI.Views;
 
 internal sealed class SettingsPage : UserControl
 {
-    /// <summary>
-    /// Besides corner radii, this value 12 is also used for font sizes, margins and padding across
-    /// the page, so changing it affects all of those.
-    /// </summary>
     private const double SettingsCardCornerRadius = 12;
     private const double SettingsCompactButtonHeight = 32;
     private const double SettingsInputHeight = 32;
@@ -174,7 +170,7 @@ internal sealed class SettingsPage : UserControl
         };
 
         var label = CreateCompactMutedText(Text("Settings.Language"));
-        label.FontSize = SettingsCardCornerRadius;
+        label.FontSize = 12;
         label.TextWrapping = TextWrapping.NoWrap;
         label.TextTrimming = TextTrimming.CharacterEllipsis;
         stack.Children.Add(label);
@@ -299,10 +295,10 @@ internal sealed class SettingsPage : UserControl
 
     private Border CreateComponentStatusCard()
     {
-        var card = CreateSettingsCard(18, SettingsCardCornerRadius);
+        var card = CreateSettingsCard(18, 12);
 
         _settingsResultText = CreateCompactMutedText(string.Empty);
-        _settingsResultText.Margin = new Thickness(SettingsCardCornerRadius, 0, 0, 0);
+        _settingsResultText.Margin = new Thickness(12, 0, 0, 0);
         var checkButton = CreateCommandButton("Settings.Component.CheckRepair", 116);
         checkButton.Click += CheckRepairButton_OnClick;
         checkButton.Style = (Style)System.Windows.Application.Current.FindResource("SwdButtonSecondaryStyle");
@@ -354,7 +350,7 @@ internal sealed class SettingsPage : UserControl
         // button label, whether upgrade or remove is shown, and whether the ID and type line
         // exists. A later change only shows after the page is rebuilt.
         var isPro = IsServicePro();
-        var card = CreateSettingsCard(18, SettingsCardCornerRadius);
+        var card = CreateSettingsCard(18, 12);
 
         _licenseEditionText = CreatePillTextBlock();
         _licenseStatusText = CreatePillTextBlock();
@@ -482,7 +478,7 @@ internal sealed class SettingsPage : UserControl
 
     private Border CreateMaintenanceCard()
     {
-        var card = CreateSettingsCard(18, SettingsCardCornerRadius);
+        var card = CreateSettingsCard(18, 12);
 
         var crashButton = CreateCommandButton("Settings.CrashReports", 136);
         crashButton.Click += CrashReportsButton_OnClick;
@@ -535,7 +531,7 @@ internal sealed class SettingsPage : UserControl
         };
 
         var labelText = CreateCompactMutedText(label);
-        labelText.FontSize = SettingsCardCornerRadius;
+        labelText.FontSize = 12;
         labelText.TextWrapping = TextWrapping.NoWrap;
         labelText.TextTrimming = TextTrimming.CharacterEllipsis;
         stack.Children.Add(labelText);
@@ -1036,19 +1032,17 @@ internal sealed class SettingsPage : UserControl
     /// </summary>
     private static Button CreateCommandButton(string key, double width)
     {
-        var button = new Button
+        return new Button
         {
             Content = System.Windows.Application.Current.TryFindResource(key) as string ?? key,
             Width = width,
             MinWidth = width,
             Height = SettingsCompactButtonHeight,
             Margin = new Thickness(0),
-            Padding = new Thickness(SettingsCardCornerRadius, 0, SettingsCardCornerRadius, 0),
+            Padding = new Thickness(12, 0, 12, 0),
             Style = (Style)System.Windows.Application.Current.FindResource("SwdButtonAccentOutlineStyle"),
             FontWeight = FontWeights.SemiBold
         };
-
-        return button;
     }
 
     /// <summary>
@@ -1075,7 +1069,7 @@ internal sealed class SettingsPage : UserControl
             Child = new TextBlock
             {
                 Text = text,
-                FontSize = SettingsCardCornerRadius,
+                FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = CreateBrush(SettingsAccentTextColor),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
@@ -1087,7 +1081,7 @@ internal sealed class SettingsPage : UserControl
     {
         return new TextBlock
         {
-            FontSize = SettingsCardCornerRadius,
+            FontSize = 12,
             FontWeight = FontWeights.SemiBold,
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -1097,7 +1091,7 @@ internal sealed class SettingsPage : UserControl
     private static Border CreateLicensePill(TextBlock textBlock, bool accent)
     {
         textBlock.Foreground = CreateBrush(accent ? SettingsLicenseAccentTextColor : SettingsLicenseTextColor);
-        var pill = new Border
+        return new Border
         {
             Height = 24,
             MinWidth = accent ? 58 : 72,
@@ -1109,8 +1103,6 @@ internal sealed class SettingsPage : UserControl
             BorderThickness = new Thickness(1),
             Child = textBlock
         };
-
-        return pill;
     }
 
     private static Border CreateSettingsCard(double horizontalPadding, double verticalPadding)

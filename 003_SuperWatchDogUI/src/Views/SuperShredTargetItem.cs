@@ -29,7 +29,7 @@ namespace SuperWatchDog.UI.Views
           string sizeText,
           string statusText,
           Brush statusForeground,
-          string removeToolTip)
+          string removeText)
         {
             FullPath = fullPath;
             IsDirectory = isDirectory;
@@ -55,7 +55,7 @@ namespace SuperWatchDog.UI.Views
             m_sizeText = sizeText;
             m_statusText = statusText;
             m_statusForeground = statusForeground;
-            RemoveToolTip = removeToolTip;
+            RemoveText = removeText;
         }
 
         public string FullPath { get; }
@@ -75,7 +75,7 @@ namespace SuperWatchDog.UI.Views
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public string RemoveToolTip { get; }
+        public string RemoveText { get; }
 
         public long? SizeBytes
         {

@@ -1,28 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Drawing;
-using System.IO;
-using System.Runtime.CompilerServices;
-using System.Text;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Windows.Shapes;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Cursors = System.Windows.Input.Cursors;
-using Image = System.Drawing.Image;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using Pen = System.Windows.Media.Pen;
-using SelectionMode = System.Windows.Controls.SelectionMode;
-using Path = System.IO.Path;
 using SuperWatchDog.UI.Services;
 
 namespace SuperWatchDog.UI.Views
@@ -39,12 +16,11 @@ namespace SuperWatchDog.UI.Views
         /// <summary>
         /// A missing key reads as "-", and the methods below treat "-" as meaning "no value".
         /// </summary>
-        public string Value(string key) { return _state.GetValueOrDefault<string, string>(key, "-"); }
+        public string Value(string key) { return _state.GetValueOrDefault(key, "-"); }
         public void Set(string key, string value) { _state[key] = value; }
         public bool TrySetFromPayload(Dictionary<string, string> payload, string sourceKey, string targetKey)
         {
-            string value;
-            if (!payload.TryGetValue(sourceKey, out value))
+            if (!payload.TryGetValue(sourceKey, out var value))
                 return false;
             _state[targetKey] = value;
             return true;

@@ -32,7 +32,7 @@ internal static class SwdWindowChrome
         window.Background = Brushes.Transparent;
         // Prefers the dedicated chrome brush, then the soft border brush, and keeps the existing
         // border brush if neither resource exists.
-        rootBorder.BorderBrush = ThemeBrush("WindowChromeBorderBrush") ?? ThemeBrush("BorderBrushSoft") ?? rootBorder.BorderBrush;
+        rootBorder.BorderBrush = ThemeBrush("WindowChromeBorderBrush") ?? ThemeBrush("BorderSoftBrush") ?? rootBorder.BorderBrush;
         rootBorder.SnapsToDevicePixels = true;
         // Zero caption height and resize border remove the system frame entirely, so the window
         // can be neither dragged nor resized through the chrome.

@@ -320,10 +320,10 @@ public partial class VaultEmptyPage : UserControl
         Grid.SetColumn(copy, 1);
         grid.Children.Add(copy);
 
-        var hero = CreateIcon("feature_lock_screen_256.png", 96);
-        hero.Margin = new Thickness(46, 0, 18, 0);
-        Grid.SetColumn(hero, 2);
-        grid.Children.Add(hero);
+        var lockScreenIcon = CreateIcon("feature_lock_screen_256.png", 96);
+        lockScreenIcon.Margin = new Thickness(46, 0, 18, 0);
+        Grid.SetColumn(lockScreenIcon, 2);
+        grid.Children.Add(lockScreenIcon);
 
         card.Child = grid;
         return card;

@@ -72,7 +72,7 @@ internal static class VaultRecoveryKeySaveDialog
             closeButton.IsEnabled = confirmed && (saved || copied);
         }
 
-        var passwordBox = new TextBox
+        var recoveryKeyBox = new TextBox
         {
             Text = recoveryPassword,
             IsReadOnly = true,
@@ -87,16 +87,16 @@ internal static class VaultRecoveryKeySaveDialog
             BorderThickness = new Thickness(1),
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        passwordBox.SetValue(AutomationProperties.AutomationIdProperty, "Swd.Vault.RecoveryKey.Value");
-        DialogUi.StyleTextBox(passwordBox);
+        recoveryKeyBox.SetValue(AutomationProperties.AutomationIdProperty, "Swd.Vault.RecoveryKey.Value");
+        DialogUi.StyleTextBox(recoveryKeyBox);
         // StyleTextBox may overwrite these properties, so they are set again after it to keep the
         // large monospace look of the key.
-        passwordBox.FontFamily = new FontFamily("Consolas");
-        passwordBox.FontSize = 22;
-        passwordBox.FontWeight = FontWeights.SemiBold;
-        passwordBox.TextWrapping = TextWrapping.Wrap;
-        passwordBox.MinHeight = 82;
-        passwordBox.Padding = new Thickness(14);
+        recoveryKeyBox.FontFamily = new FontFamily("Consolas");
+        recoveryKeyBox.FontSize = 22;
+        recoveryKeyBox.FontWeight = FontWeights.SemiBold;
+        recoveryKeyBox.TextWrapping = TextWrapping.Wrap;
+        recoveryKeyBox.MinHeight = 82;
+        recoveryKeyBox.Padding = new Thickness(14);
 
         var confirm = new CheckBox
         {
@@ -273,7 +273,7 @@ internal static class VaultRecoveryKeySaveDialog
                 ? Color.FromRgb(150, 60, 40)
                 : Color.FromRgb(62, 78, 92))
         });
-        panel.Children.Add(passwordBox);
+        panel.Children.Add(recoveryKeyBox);
         panel.Children.Add(new TextBlock
         {
             Text = text("Vault.Create.RecoveryKeyAssistant.StorageHint"),

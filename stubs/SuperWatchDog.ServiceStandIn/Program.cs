@@ -24,7 +24,7 @@ return 0;
 static async Task<int> EnsureServiceAsync()
 {
     var client = new NamedPipeIpcClient();
-    if ((await client.SendAsync(new IpcRequest { Command = "QueryStatus" })).Success)
+    if ((await client.SendAsync(new IpcRequest { Command = IpcCommands.QueryStatus })).Success)
     {
         return 0;
     }
@@ -40,7 +40,7 @@ static async Task<int> EnsureServiceAsync()
     Process.Start(start)?.Dispose();
     for (var attempt = 0; attempt < 10; attempt++)
     {
-        if ((await client.SendAsync(new IpcRequest { Command = "QueryStatus" })).Success)
+        if ((await client.SendAsync(new IpcRequest { Command = IpcCommands.QueryStatus })).Success)
         {
             return 0;
         }

@@ -52,31 +52,32 @@ public sealed partial class ServiceStandIn
         {
             return command switch
             {
-                "QueryStatus" => Ok(StatusPayload()),
-                "QueryTriggerSettings" => Ok(new(_triggers)),
-                "UpdateTriggerSettings" => Store(_triggers, payload),
-                "QueryProtectionActions" => Ok(new(_actions)),
-                "UpdateProtectionActions" => Store(_actions, payload),
-                "QuerySuperHide" => Ok(new(_superHide)),
-                "UpdateSuperHide" => Store(_superHide, payload),
+                IpcCommands.QueryStatus => Ok(StatusPayload()),
+                IpcCommands.QueryTriggerSettings => Ok(new(_triggers)),
+                IpcCommands.UpdateTriggerSettings => Store(_triggers, payload),
+                IpcCommands.QueryProtectionActions => Ok(new(_actions)),
+                IpcCommands.UpdateProtectionActions => Store(_actions, payload),
+                IpcCommands.QuerySuperHide => Ok(new(_superHide)),
+                IpcCommands.UpdateSuperHide => Store(_superHide, payload),
                 // Idle reports are acknowledged only: the stand-in runs no triggers of its own.
-                "ReportUserIdleState" => Ok(new(payload)),
-                "QueueManualProtectionTrigger" => QueueManualTrigger(),
-                "QueryPendingTriggerEvent" => Ok(PendingPayload()),
-                "ClaimPendingTriggerEvent" => ClaimPending(payload),
-                "CancelPendingTriggerEvent" => CancelPending(payload),
-                "ImportLicense" => RefuseLicense(),
-                "RemoveLicense" => Ok(LicensePayload()),
-                "QueryLogs" => Ok(new() { ["logsJson"] = JsonSerializer.Serialize(_log, JsonOptions), ["logCount"] = _log.Count.ToString() }),
-                "QueryServiceJob" => QueryJob(payload),
-                "StopService" => StopService(),
-                "RegisterVault" => RegisterVault(payload),
-                "AddExistingVault" => AddExistingVault(payload),
-                "RemoveVaultProfile" => RemoveVault(payload),
-                "AcknowledgeUnconfirmedVaultCreate" => AcknowledgeUnconfirmedCreate(payload),
-                "CreateVault" or "OpenVault" or "LockVault" or "DismountVault" or "OpenVaultWithRecoveryKey"
-                    or "ChangeVaultPassword" or "ConfirmRecoveryKeySaved" or "ExecuteProtection"
-                    or "EnsureVisionAgentRunning" => StartJob(command, payload),
+                IpcCommands.ReportUserIdleState => Ok(new(payload)),
+                IpcCommands.QueueManualProtectionTrigger => QueueManualTrigger(),
+                IpcCommands.QueryPendingTriggerEvent => Ok(PendingPayload()),
+                IpcCommands.ClaimPendingTriggerEvent => ClaimPending(payload),
+                IpcCommands.CancelPendingTriggerEvent => CancelPending(payload),
+                IpcCommands.ImportLicense => RefuseLicense(),
+                IpcCommands.RemoveLicense => Ok(LicensePayload()),
+                IpcCommands.QueryLogs => Ok(new() { ["logsJson"] = JsonSerializer.Serialize(_log, JsonOptions), ["logCount"] = _log.Count.ToString() }),
+                IpcCommands.QueryServiceJob => QueryJob(payload),
+                IpcCommands.StopService => StopService(),
+                IpcCommands.RegisterVault => RegisterVault(payload),
+                IpcCommands.AddExistingVault => AddExistingVault(payload),
+                IpcCommands.RemoveVaultProfile => RemoveVault(payload),
+                IpcCommands.AcknowledgeUnconfirmedVaultCreate => AcknowledgeUnconfirmedCreate(payload),
+                IpcCommands.CreateVault or IpcCommands.OpenVault or IpcCommands.LockVault or IpcCommands.DismountVault
+                    or IpcCommands.OpenVaultWithRecoveryKey or IpcCommands.ChangeVaultPassword
+                    or IpcCommands.ConfirmRecoveryKeySaved or IpcCommands.ExecuteProtection
+                    or IpcCommands.EnsureVisionAgentRunning => StartJob(command, payload),
                 _ => Fail("SWD_COMMAND_UNKNOWN", "Service.Command.Unknown", ("command", command))
             };
         }
@@ -84,14 +85,14 @@ public sealed partial class ServiceStandIn
 
     private IpcResponse RunJob(string command, Dictionary<string, string> payload) => command switch
     {
-        "CreateVault" => CreateVault(payload),
-        "OpenVault" => OpenVault(payload),
-        "LockVault" => SetVaultStatus(payload, "Locked", "Vault.Lock.Succeeded"),
-        "DismountVault" => SetVaultStatus(payload, "Dismounted", "Vault.Dismount.Succeeded"),
-        "OpenVaultWithRecoveryKey" => OpenVaultWithRecoveryKey(payload),
-        "ChangeVaultPassword" => ChangeVaultPassword(payload),
-        "ConfirmRecoveryKeySaved" => ConfirmRecoveryKeySaved(payload),
-        "ExecuteProtection" => ExecuteProtection(payload),
+        IpcCommands.CreateVault => CreateVault(payload),
+        IpcCommands.OpenVault => OpenVault(payload),
+        IpcCommands.LockVault => SetVaultStatus(payload, "Locked", "Vault.Lock.Succeeded"),
+        IpcCommands.DismountVault => SetVaultStatus(payload, "Dismounted", "Vault.Dismount.Succeeded"),
+        IpcCommands.OpenVaultWithRecoveryKey => OpenVaultWithRecoveryKey(payload),
+        IpcCommands.ChangeVaultPassword => ChangeVaultPassword(payload),
+        IpcCommands.ConfirmRecoveryKeySaved => ConfirmRecoveryKeySaved(payload),
+        IpcCommands.ExecuteProtection => ExecuteProtection(payload),
         // This process serves the agent's pipe itself, so the agent is always running.
         _ => Ok(new(), "PresenceService.Repair.Succeeded")
     };

@@ -23,8 +23,6 @@ using Point = System.Windows.Point;
 using Panel = System.Windows.Controls.Panel;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using SuperWatchDog.Shared.Ipc;
 using SuperWatchDog.Licensing;
 

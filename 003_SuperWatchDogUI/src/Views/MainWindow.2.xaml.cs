@@ -598,7 +598,7 @@ public partial class MainWindow : Window
 
         if (command == "CreateVault" &&
             _vaultCreatePage is not null &&
-            password.Length < 8)
+            password.Length < MinimumVaultPasswordLength)
         {
             _ = SwdMessageDialog.Show(
                 this,

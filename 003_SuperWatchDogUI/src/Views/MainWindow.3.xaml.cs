@@ -11,7 +11,6 @@ using SuperWatchDog.Licensing;
 using SuperWatchDog.Shared.Ipc;
 using SuperWatchDog.UI.Services;
 using SuperWatchDog.UI.Services.Licensing;
-using WpfMediaImage = System.Windows.Media.Imaging.BitmapSource;
 
 namespace SuperWatchDog.UI.Views;
 
@@ -271,7 +270,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (newPassword.Length < 8)
+        if (newPassword.Length < MinimumVaultPasswordLength)
         {
             SwdMessageDialog.Show(this, Text("Error.Vault.PasswordTooShort"), Text("Vault.Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

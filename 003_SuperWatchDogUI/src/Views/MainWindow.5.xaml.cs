@@ -9,11 +9,6 @@ using System.Windows.Media;
 using SuperWatchDog.Licensing;
 using SuperWatchDog.Shared.Ipc;
 using SuperWatchDog.UI.Services;
-using WinFormsKeys = System.Windows.Forms.Keys;
-using MediaFontFamily = System.Windows.Media.FontFamily;
-using MediaPoint = System.Windows.Point;
-using MediaSize = System.Windows.Size;
-using WpfApplication = System.Windows.Application;
 
 namespace SuperWatchDog.UI.Views;
 
@@ -283,8 +278,8 @@ public partial class MainWindow
             }
             else
             {
-                // On failure the health is refreshed with true, and in the exception path with
-                // false. The meaning of that argument is not shown here.
+                // On failure the refresh is forced, so it waits for a health check already running;
+                // the exception path below does not force it.
                 await RefreshServiceHealthAsync(true);
             }
         }

@@ -1,12 +1,8 @@
 using System.Windows.Media;
-using WpfInput = System.Windows.Input;
-using SysIo = System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SuperWatchDog.Licensing;
-using WpfControls = System.Windows.Controls;
-using WpfBrushes = System.Windows.Media.Brushes;
 using WpfMedia = System.Windows.Media;
 
 namespace SuperWatchDog.UI.Views;
@@ -74,16 +70,16 @@ public partial class MainWindow : System.Windows.Window
         /// </summary>
         public IReadOnlyList<string> DeviceNames => UsbDevices.Concat(BluetoothDevices).Where(x => !string.IsNullOrWhiteSpace(x.Name)).GroupBy(x => x.Id, StringComparer.OrdinalIgnoreCase).Select(x => x.First().Name).ToList();
 
-        public static ProtectionPolicySnapshot FromPayload(Dictionary<string, string> p)
+        public static ProtectionPolicySnapshot FromPayload(Dictionary<string, string> payload)
         {
             return new ProtectionPolicySnapshot
             {
-                UsbEnabled = Flag(p, "triggers.usb.enabled", false),
-                BluetoothEnabled = Flag(p, "triggers.bluetooth.enabled", false),
-                GlobalProtectionCountdownEnabled = Flag(p, "execution.countdownEnabled", false),
-                GlobalProtectionCountdownSeconds = NormalizeCountdown(IntValue(p, "execution.countdownSeconds", 3, 60)),
-                UsbDevices = ParseDevices(PayloadValue(p, "triggers.usb.devices")),
-                BluetoothDevices = ParseDevices(PayloadValue(p, "triggers.bluetooth.devices"))
+                UsbEnabled = Flag(payload, "triggers.usb.enabled", false),
+                BluetoothEnabled = Flag(payload, "triggers.bluetooth.enabled", false),
+                GlobalProtectionCountdownEnabled = Flag(payload, "execution.countdownEnabled", false),
+                GlobalProtectionCountdownSeconds = NormalizeCountdown(IntValue(payload, "execution.countdownSeconds", 3, 60)),
+                UsbDevices = ParseDevices(PayloadValue(payload, "triggers.usb.devices")),
+                BluetoothDevices = ParseDevices(PayloadValue(payload, "triggers.bluetooth.devices"))
             };
         }
 
@@ -94,18 +90,18 @@ public partial class MainWindow : System.Windows.Window
             return seconds is 5 or 10 or 20 or 30 or 60 ? seconds : 3;
         }
 
-        private static bool Flag(Dictionary<string, string> p, string key, bool fallback)
+        private static bool Flag(Dictionary<string, string> payload, string key, bool fallback)
         {
             // A key that is present but set to anything other than "true" (in any case) or "1"
             // reads as false, not as the fallback. The fallback applies only when the key is
             // absent.
-            return p.TryGetValue(key, out var value) ? value.Equals("true", StringComparison.OrdinalIgnoreCase) || value == "1" : fallback;
+            return payload.TryGetValue(key, out var value) ? value.Equals("true", StringComparison.OrdinalIgnoreCase) || value == "1" : fallback;
         }
 
-        private static string PayloadValue(Dictionary<string, string> p, string key)
+        private static string PayloadValue(Dictionary<string, string> payload, string key)
         {
             // A missing key is treated the same as an empty value.
-            return p.TryGetValue(key, out var value) ? value : "";
+            return payload.TryGetValue(key, out var value) ? value : "";
         }
 
         private static IReadOnlyList<BoundPolicyDevice> ParseDevices(string value)

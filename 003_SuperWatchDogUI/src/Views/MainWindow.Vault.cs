@@ -279,9 +279,9 @@ public partial class MainWindow
         if (vaults.Count == 0 || _isCreatingVault)
         {
             grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-            var empty = CreateVaultDetailPanel();
-            System.Windows.Controls.Grid.SetColumn(empty, 0);
-            grid.Children.Add(empty);
+            var detailPanel = CreateVaultDetailPanel();
+            System.Windows.Controls.Grid.SetColumn(detailPanel, 0);
+            grid.Children.Add(detailPanel);
             return grid;
         }
 

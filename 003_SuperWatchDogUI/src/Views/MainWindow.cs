@@ -25,7 +25,6 @@ using SuperWatchDog.Licensing;
 using SuperWatchDog.UI.Models;
 using SuperWatchDog.UI.Services;
 using SuperWatchDog.UI.Services.Licensing;
-using Forms = System.Windows.Forms;
 
 namespace SuperWatchDog.UI.Views;
 
@@ -203,8 +202,8 @@ public partial class MainWindow : Window
     {
         // A blank vault id maps to the shared unscoped file, and a non-blank id has invalid
         // file-name characters replaced by '_' before it becomes part of the name.
-        var safeVault = string.IsNullOrWhiteSpace(vaultId) ? "associated-devices.txt" : "associated-devices-" + SanitizeFileName(vaultId) + ".txt";
-        return Path.Combine(AppDataRoot(), safeVault);
+        var fileName = string.IsNullOrWhiteSpace(vaultId) ? "associated-devices.txt" : "associated-devices-" + SanitizeFileName(vaultId) + ".txt";
+        return Path.Combine(AppDataRoot(), fileName);
     }
 
     private static string OperationLogPath()
@@ -792,16 +791,16 @@ public partial class MainWindow : Window
             return;
         }
 
-        var key = response.Payload.TryGetValue("triggers.manual.hotkey", out var value) ? value : string.Empty;
+        var hotkeyText = response.Payload.TryGetValue("triggers.manual.hotkey", out var value) ? value : string.Empty;
         // A missing manual-trigger flag counts as enabled here, unlike the display code, which
         // treats a missing flag as off.
         if (!Flag(response.Payload, "triggers.manual.enabled", true))
         {
-            await RegisterProtectionHotkeyAsync(key, enabled: false);
+            await RegisterProtectionHotkeyAsync(hotkeyText, enabled: false);
             return;
         }
 
-        var result = await RegisterProtectionHotkeyAsync(key);
+        var result = await RegisterProtectionHotkeyAsync(hotkeyText);
         if (!result.Success)
         {
             NotifyProtectionHotkeyFailure(_i18n.GetString(result.MessageKey, result.Message));

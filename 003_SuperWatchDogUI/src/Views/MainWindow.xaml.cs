@@ -318,7 +318,7 @@ public partial class MainWindow
     /// 90 gives 60.
     /// </summary>
     private static int NormalizePendingProtectionCountdown(int seconds)
-        => Math.Clamp(seconds <= 0 ? 3 : seconds, 3, 60);
+        => Math.Clamp(seconds <= 0 ? MinimumPendingProtectionVisibleSeconds : seconds, MinimumPendingProtectionVisibleSeconds, 60);
 
     /// <summary>
     /// Lists localized action names for the countdown window. A null payload means settings are
@@ -348,8 +348,7 @@ public partial class MainWindow
         AddPendingProtectionAction(actions, payload, "clearBrowserActivity", "UnifiedProtection.Action.ClearBrowserActivity");
         AddPendingProtectionAction(actions, payload, "clearRecentFolderHistory", "UnifiedProtection.Action.ClearRecentFolderHistory");
 
-        // Value takes a Dictionary, so a read-only payload of another type is copied first.
-        var powerAction = Value(payload as Dictionary<string, string> ?? new Dictionary<string, string>(payload), "actions.powerAction", "none");
+        var powerAction = Value(payload, "actions.powerAction", "none");
         if (powerAction != "none")
         {
             // Any unrecognised power action other than "none" is shown as ForceShutdown.

@@ -132,7 +132,7 @@ public partial class MainWindow : Window
 
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = IpcCommands.ImportLicense,
+            Command = "ImportLicense",
             Payload = new Dictionary<string, string>
             {
                 ["licenseJson"] = licenseJson

@@ -856,7 +856,7 @@ internal sealed class SettingsPage : UserControl
         }
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = IpcCommands.ImportLicense,
+            Command = "ImportLicense",
             Payload = new Dictionary<string, string>
             {
                 ["licenseJson"] = licenseJson
@@ -917,7 +917,7 @@ internal sealed class SettingsPage : UserControl
 
         var response = await _ipcClient.SendAsync(new IpcRequest
         {
-            Command = IpcCommands.RemoveLicense
+            Command = "RemoveLicense"
         });
         // As with import, the payload is applied before the message is shown, and the page is
         // rebuilt so the card drops its Pro-only parts.

@@ -12,8 +12,8 @@ public static class HttpsEndpointFailover
     public const string FallbackOrigin = "https://203.0.113.10";
     private static readonly TimeSpan FailureCooldown = TimeSpan.FromHours(24);
     /// <summary>
-    /// Keyed by absolute URI, case-insensitive, and shared process-wide by the crash-report and metrics
-    /// clients.
+    /// Keyed by absolute URI, case-insensitive, and shared process-wide by the crash-report and
+    /// metrics clients.
     /// </summary>
     private static readonly ConcurrentDictionary<string, DateTimeOffset> UnavailableUntil = new(StringComparer.OrdinalIgnoreCase);
 
